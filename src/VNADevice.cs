@@ -1,0 +1,469 @@
+using Ivi.Visa;
+using Keysight.Visa;
+using System;
+using System.Linq;
+using CAT;
+
+namespace CALRAZO
+{
+    /// <summary>
+    /// Base driver for message-based instruments. Every bus helper returns false or null while
+    /// disconnected. Any exception closes the session, so after one failed call every later call
+    /// fails at once until Reconnect succeeds.
+    /// </summary>
+    public class VNADevice : ChahoFW.NotifyPropertyChangedObject, IVna
+    {
+        private bool InProcess;
+        public VNADevice()
+        {
+        }
+        private Boolean DoLogger { get; set; }=true;
+        protected IMessageBasedSession Session { get; set; }
+        [ChahoFW.ChahoProperty]
+        public string ConnectString
+        {
+            get { return GetPropertyValue<string>(); }
+            set { SetPropertyValue(value); }
+        }
+        [ChahoFW.ChahoProperty]
+        public TimeSpan Timeout
+        {
+            get { return GetPropertyValue<TimeSpan>(); }
+            set { SetPropertyValue(value); }
+        }
+        [ChahoFW.ChahoProperty]
+        public bool IsConnected
+        {
+            get { return GetPropertyValue<bool>(); }
+            protected set { SetPropertyValue(value); }
+        }
+        [ChahoFW.ChahoProperty]
+        public ChahoFW.Device.VnaChannel State
+        {
+            get { return GetPropertyValue<ChahoFW.Device.VnaChannel>(); }
+            protected set { SetPropertyValue(value); }
+        }
+        [ChahoFW.ChahoProperty]
+        public ChahoFW.TraceCollection TraceCollection
+        {
+            get { return GetPropertyValue<ChahoFW.TraceCollection>(); }
+            protected set { SetPropertyValue(value); }
+        }
+        [ChahoFW.ChahoProperty]
+        public double[] AxisX
+        {
+            get { return GetPropertyValue<double[]>(); }
+            protected set { SetPropertyValue(value); }
+        }
+        [ChahoFW.ChahoProperty]
+        public bool IsLoaded
+        {
+            get { return GetPropertyValue<bool>(); }
+            set { SetPropertyValue(value); }
+        }
+        [ChahoFW.ChahoProperty]
+        public bool CalEnable
+        {
+            get { return GetPropertyValue<bool>(); }
+            set { SetPropertyValue(value); }
+        }
+        /// <summary>
+        /// These base implementations do nothing and report success, or null for the calkit list.
+        /// Derived models override them.
+        /// </summary>
+        public virtual bool SetVnaState(int chID,CAT.VNA.CatVnaChannel vnaChannel)
+        {
+            return true;
+        }
+        public virtual string[] UpdateCalkitList()
+        {
+            return null;
+        }
+        public virtual bool SelectCalkit(int chID, string calkit)
+        {
+            return true;
+        }
+        public virtual bool MecRTCalibrate(int chID, string str)
+        {
+            return true;
+        }
+        public virtual bool MecCalibrate(int chID, string str)
+        {
+            return true;
+        }
+        public virtual bool ECalibrate(int chID, string arg)
+        {
+            return true;
+        }
+        /// <summary>
+        /// Matching ignores case. ZND and E5071C need an exact match, while "485" and "CAT" may
+        /// appear anywhere in the name and are checked in that order. Unknown models return null,
+        /// and a null model throws.
+        /// </summary>
+        public static VNADevice CreateVNADevice(string model)
+        {
+            if (model.ToUpper() == "ZND")
+            {
+                return new ZND();
+            }
+            else if(model.ToUpper()== "E5071C")
+            {
+                return new E5071C();
+            }
+            else if (model.ToUpper().Contains("485"))
+            {
+                return new ITest485();
+            }
+            else if (model.ToUpper().Contains("CAT"))
+            {
+                return new VNA.CatDevice();
+            }
+            else
+            {
+                return null;
+            }
+        }
+        public virtual void Init()
+        {
+        }
+        public virtual void Term()
+        {
+            _Disconnect();
+        }
+        public virtual bool Reconnect()
+        {
+            _Disconnect();
+            return _Connect();
+        }
+        public virtual bool SetupVNA()
+        {
+            return true;
+        }
+        public virtual bool UpdateState(int channelid=1)
+        {
+            return true;
+        }
+        public virtual bool UpdateData(int channelid=1)
+        {
+            return true;
+        }
+        public virtual void Disconnect()
+        {
+            _Disconnect();
+        }
+        /// <summary>
+        /// Joins several commands into one line with ";", so ("A","B") sends "A;B". An empty or
+        /// null list returns true without writing, but only while connected.
+        /// </summary>
+        protected bool SendCommand(params string[] commands)
+        {
+            if (!IsConnected) return false;
+            try
+            {
+                if (commands == null || !commands.Any()) return true;
+                var command = string.Join(";", commands);
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA=>{command}");
+                Session.FormattedIO.WriteLine(command);
+                return true;
+            }
+            catch (System.Exception)
+            {
+                _Disconnect();
+                return false;
+            }
+        }
+        /// <summary>
+        /// Writes the commands, then sends *OPC? and blocks on the reply. The call returns only
+        /// once the instrument reports completion or the session timeout throws. The reply is
+        /// logged but not checked.
+        /// </summary>
+        protected bool SendCommandAndWaitUntilDone(params string[] commands)
+        {
+            if (!IsConnected) return false;
+            try
+            {
+                if (commands == null || !commands.Any()) return true;
+                var command = string.Join(";", commands);
+                Session.FormattedIO.WriteLine(command);
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA=>{command}");
+
+                Session.FormattedIO.WriteLine($"*OPC?");
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA=>*OPC?");
+                var result = Session.FormattedIO.ReadLine();
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA<={result}");
+                return true;
+            }
+            catch (System.Exception)
+            {
+                _Disconnect();
+                return false;
+            }
+        }
+        /// <summary>
+        /// Blocks until the instrument answers *OPC? or the timeout throws.
+        /// </summary>
+        protected bool WaitUntilDone()
+        {
+            if (!IsConnected) return false;
+            try
+            {
+                Session.FormattedIO.WriteLine($"*OPC?");
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA=>*OPC?");
+                var result = Session.FormattedIO.ReadLine();
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA<={result}");
+                return true;
+            }
+            catch (System.Exception)
+            {
+                _Disconnect();
+                return false;
+            }
+        }
+        /// <summary>
+        /// Strips surrounding whitespace, newlines and quotes, so 'Trc1' comes back as Trc1.
+        /// </summary>
+        protected string ReadString(params string[] commands)
+        {
+            if (!IsConnected) return null;
+            try
+            {
+                var command = string.Join(";", commands);
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA=>{command}");
+                Session.FormattedIO.WriteLine(command);
+                var result = Session.FormattedIO.ReadLine();
+                result = result.Trim().Trim('\n').Trim('\"').Trim('\'').Trim();
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA<={result}");
+                return result;
+            }
+            catch (System.Exception)
+            {
+                _Disconnect();
+                return null;
+            }
+        }
+        /// <summary>
+        /// A null reply from ReadString makes Split throw, which closes the session.
+        /// </summary>
+        protected string[] ReadStringBolck(params string[] commands)
+        {
+            if (!IsConnected) return null;
+            var result = ReadString(commands);
+            try
+            {
+                var blocks = result.Split(',');
+                return blocks.ToArray();
+            }
+            catch (System.Exception)
+            {
+                _Disconnect();
+                return null;
+            }
+        }
+        /// <summary>
+        /// Parsing uses the current culture. A null or unparsable reply throws inside the try, so
+        /// the session is closed and null is returned. ReadInt, ReadLong and ReadIntBlock behave
+        /// the same way.
+        /// </summary>
+        protected double? ReadDouble(params string[] commands)
+        {
+            if (!IsConnected) return null;
+            var result = ReadString(commands);
+            try
+            {
+                var value = double.Parse(result);
+                return value;
+            }
+            catch (System.Exception)
+            {
+                _Disconnect();
+                return null;
+            }
+        }
+        protected int? ReadInt(params string[] commands)
+        {
+            if (!IsConnected) return null;
+            var result = ReadString(commands);
+            try
+            {
+                var value = int.Parse(result);
+                return value;
+            }
+            catch (System.Exception)
+            {
+                _Disconnect();
+                return null;
+            }
+        }
+        protected long? ReadLong(params string[] commands)
+        {
+            if (!IsConnected) return null;
+            var result = ReadString(commands);
+            try
+            {
+                var value = long.Parse(result);
+                return value;
+            }
+            catch (System.Exception)
+            {
+                _Disconnect();
+                return null;
+            }
+        }
+        protected int[] ReadIntBlock(params string[] commands)
+        {
+            if (!IsConnected) return null;
+            var result = ReadString(commands);
+            try
+            {
+                var value = result.Split(',').Select(x => int.Parse(x)).ToArray();
+                return value;
+            }
+            catch (Exception)
+            {
+                _Disconnect();
+                return null;
+            }
+        }
+        /// <summary>
+        /// Reads an IEEE 488.2 binary block rather than text, so the instrument's data format must
+        /// match. ZND sets REAL,64 in SetupVNA for this.
+        /// </summary>
+        protected double[] ReadDoubleBlock(params string[] commands)
+        {
+            if (!IsConnected) return null;
+            try
+            {
+                var command = string.Join(";", commands);
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA=>{command}");
+                Session.FormattedIO.WriteLine(command);
+                var value = Session.FormattedIO.ReadLineBinaryBlockOfDouble();
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA<={value}");
+                return value;
+            }
+            catch (System.Exception)
+            {
+                _Disconnect();
+                return null;
+            }
+        }
+        protected byte[] ReadByteBlock(params string[] commands)
+        {
+            if (!IsConnected) return null;
+            try
+            {
+
+                var command = string.Join(";", commands);
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA=>{command}");
+                Session.FormattedIO.WriteLine(command);
+                var value = Session.FormattedIO.ReadLineBinaryBlockOfByte();
+                if (DoLogger)
+                    ChahoFW.Logger.Debug($"VNA<={value}");
+                return value;
+            }
+            catch (System.Exception)
+            {
+                _Disconnect();
+                return null;
+            }
+        }
+        /// <summary>
+        /// "1" or "ON" is tested before "0" or "OFF", so a reply containing both counts as true. An
+        /// empty reply closes the session. Any other unrecognised reply returns null and leaves the
+        /// session open.
+        /// </summary>
+        protected bool? ReadBool(params string[] commands)
+        {
+            if (!IsConnected) return null;
+            var result = ReadString(commands);
+            try
+            {
+                if (string.IsNullOrWhiteSpace(result))
+                {
+                    _Disconnect();
+                    return null;
+                }
+                if (result.Contains("1") || result.Contains("ON")) return true;
+                if (result.Contains("0") || result.Contains("OFF")) return false;
+                return null;
+            }
+            catch (Exception)
+            {
+                _Disconnect();
+                return null;
+            }
+        }
+        /// <summary>
+        /// Closes any existing session first, then opens ConnectString through VISA. A resource
+        /// that is not message based leaves Session null and returns false.
+        /// </summary>
+        protected virtual bool _Connect()
+        {
+            _Disconnect();
+            try
+            {
+                ResourceManager rmgr = new ResourceManager(); 
+                object oo=rmgr.Open(ConnectString);
+                Session =oo as IMessageBasedSession;
+                if (DoLogger)
+                    ChahoFW.Logger.Debug("Connect");
+                if (Session==null)
+                {
+                    if (DoLogger)
+                        ChahoFW.Logger.Error("Connect Failed");
+                    IsConnected = false;
+                    return false;
+                }
+                // The timeout and IsConnected must be set before SetupVNA, because SetupVNA writes
+                // through SendCommand, which refuses to write while disconnected. A Timeout of 2.5
+                // s becomes 2500 ms.
+                Session.TimeoutMilliseconds = (int)Timeout.TotalMilliseconds;
+                IsConnected = true;
+                SetupVNA();
+                return true;
+            }
+            catch (System.Exception)
+            {
+                IsConnected = false;
+                return false;
+            }
+        }
+        /// <summary>
+        /// The finally block runs even when the catch returns, so Session is cleared and
+        /// IsConnected reset whenever a disconnect is attempted. Does nothing if already
+        /// disconnected.
+        /// </summary>
+        protected virtual void _Disconnect()
+        {
+            if (IsConnected)
+            {
+                try
+                {
+                    if (DoLogger)
+                        ChahoFW.Logger.Debug("Disconnect");
+                    Session.Clear();
+                    Session.Dispose();
+                }
+                catch (System.Exception)
+                {
+                    return;
+                }
+                finally
+                {
+                    Session = null;
+                    IsConnected = false;
+                }
+            }
+        }
+    }
+}
