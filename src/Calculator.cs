@@ -251,14 +251,12 @@ namespace CALRAZO
             Markers = null;
             Channels = null;
             Channel = string.Empty;
-            _LoadModel(model);
-            // The result of loading the state is not checked, so this method returns true even
-            // when no configuration was read; callers must check IsLoaded or the arrays for null.
-            _LoadState(model);
+            // True only when both the model and its state were loaded.
+            var loaded = _LoadModel(model) && _LoadState(model);
             // Raises ModelChanged, not ModeChanged; ModeChanged fires from the CurrentMode setter
             // only when the value actually changes.
             FireModeChangedEvent();
-            return true;
+            return loaded;
         }
 
         protected Dictionary<string, UnitMode> _Modes { get; set; } = new Dictionary<string, UnitMode>();

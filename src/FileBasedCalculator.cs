@@ -7,6 +7,7 @@ using System.Reflection;
 using MathWorks.MATLAB.NET.Arrays;
 using VCH;
 using VCHCalculator;
+using VCHCalculator.ToolBox;
 using ChahoFW;
 using ChahoFW.Common;
 using ChahoFW.Client;
@@ -661,9 +662,13 @@ namespace CALRAZO
             VCHInited = false;
             VCHCalculatorInited = false;
             var calcobject = (object)null;
-            // Only Normal-mode models load a module DLL. For the other modes CalcObject stays
-            // null, so the DLL-based Cal and Recal paths are not available.
-            if (_Modes[model] == UnitMode.Normal)
+            // The mode comes from the folder listing, which is refreshed for a model it lacks; a
+            // folder that is no model gives false.
+            if (!_Modes.ContainsKey(model)) _ListModels(out _);
+            if (!_Modes.ContainsKey(model)) return false;
+            // Every mode but VCH loads the module DLL. For VCH CalcObject stays null, so the
+            // DLL-based Cal and Recal paths are not available.
+            if (_Modes[model] != UnitMode.VCH)
             {
                 try
                 {

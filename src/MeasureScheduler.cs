@@ -92,7 +92,7 @@ namespace CALRAZO
             {
                 if (SetPropertyValue(value))
                 {
-                    TriggerMode = (value) ? TriggerMode.Continuous : TriggerMode.Manual;
+                    TriggerMode = (value) ? TriggerMode.Continuous : TriggerMode.Single;
                 }
             }
         }

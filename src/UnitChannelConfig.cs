@@ -52,14 +52,14 @@ namespace CALRAZO
                 int colStart = sheet.Dimension.Start.Column;
                 int colEnd = sheet.Dimension.End.Column;
                 // Row one is the header. The optional Power, IFBW and ReCal columns are read only
-                // if their header text starts with the expected word, in any case. A blank header
-                // cell would throw here and fail the whole load.
-                bool vnaPower = sheet.GetValue<string>(rowStart, colStart + 5).ToUpper().StartsWith("POWER");
-                bool vnaIR = sheet.GetValue<string>(rowStart, colStart + 6).ToUpper().StartsWith("IFBW");
-                bool vnaRe = sheet.GetValue<string>(rowStart, colStart + 7).ToUpper().StartsWith("RECAL");
-                List<int> calaList = new List<int>();
+                // if their header text starts with the expected word, in any case. A blank or
+                // absent header cell leaves that column unread.
+                bool vnaPower = sheet.GetValue<string>(rowStart, colStart + 5)?.ToUpper().StartsWith("POWER") == true;
+                bool vnaIR = sheet.GetValue<string>(rowStart, colStart + 6)?.ToUpper().StartsWith("IFBW") == true;
+                bool vnaRe = sheet.GetValue<string>(rowStart, colStart + 7)?.ToUpper().StartsWith("RECAL") == true;
                 for (int i = rowStart + 1; i <= rowEnd; i++)
                 {
+                    List<int> calaList = new List<int>();
                     int vna = sheet.GetValue<int>(i, colStart);
                     string id = sheet.GetValue<string>(i, colStart + 1);
                     double start = sheet.GetValue<double>(i, colStart + 2);
@@ -93,9 +93,8 @@ namespace CALRAZO
                         }
 
 
-                        // Columns colStart+9 to +12 flag ports 1 to 4 with "CAL". calaList lives
-                        // outside the row loop, so flags accumulate: each segment's CalMode covers
-                        // every port flagged on its own and all earlier rows.
+                        // Columns colStart+9 to +12 flag ports 1 to 4 with "CAL". Each segment's
+                        // CalMode covers the ports flagged on its own row.
                         for (int putin = 0; putin < 4; putin++)
                         {
                             int colIndex = putin + colStart + 9;
