@@ -160,6 +160,8 @@ namespace CALRAZO
                 this.Worker.TermBackgroundTask();
                 this.Worker = null;
             }
+
+            this._Disconnect();
         }
 
         public bool RestartListen()

@@ -83,20 +83,14 @@ namespace CALRAZO
         private void _UpdateIndex()
         {
             var path = _GetIndexPath();
-            // The root path is a folder, so this relies on the MD5 helper returning blank when
-            // nothing is readable. In that case the remote access opened above stays open.
-            var pathmd5 = FileExtensions.GetFileMD5(path);
-            if (string.IsNullOrWhiteSpace(pathmd5)) { return; }
-            _LoadIndex(path);
+            // The root path is a folder: it is indexed whenever it exists.
+            if (Directory.Exists(path)) { _LoadIndex(path); }
             _DisPoseAccessIfneeded();
         }
 
         private void _LoadIndex(string path)
         {
             Logger.Info($"Will load Unit Index File from [{path}]");
-            // This clears the list used just below for reuse. Every name is then treated as new,
-            // so all entries are rebuilt and existing UnitConfig instances are replaced.
-            _IndexList.Clear();
             try
             {
                 List<string> indexListB = new List<string>();
@@ -146,8 +140,7 @@ namespace CALRAZO
         private List<UnitConfig> _IndexList = new List<UnitConfig>();
 
         /// <summary>
-        /// Loads into a new UnitConfig. The passed index is only read, and its MD5 is compared but
-        /// never updated, so the loaded result is not kept here.
+        /// Loads into the passed index, replacing what it held, and records the file's MD5 on it.
         /// </summary>
         private bool _LoadConfig(UnitConfig index)
         {
@@ -167,7 +160,10 @@ namespace CALRAZO
                 var fileInfo = new FileInfo(path);
                 using (ExcelPackage package = new ExcelPackage(fileInfo))
                 {
-                    UnitConfig config = new UnitConfig() { Name = index.Name };
+                    UnitConfig config = index;
+                    config.Screws.Clear();
+                    config.Limits.Clear();
+                    config.Markers.Clear();
                     // Screws, Limit and Marker sheets are all required, in this order. A missing
                     // or failing one stops the load with false.
                     if (_LoadConfig_Screws(package, config))
