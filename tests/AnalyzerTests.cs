@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CAT.VNA;
+using ChahoFW;
+using VnaStandIn;
+using Xunit;
+
+namespace CALRAZO.Tests
+{
+    [Collection("Station")]
+    public class AnalyzerTests : IDisposable
+    {
+        private readonly Analyzer _Analyzer = new Analyzer();
+        private readonly int _Port;
+
+        public AnalyzerTests()
+        {
+            _Port = _Analyzer.Start(0);
+        }
+
+        public void Dispose()
+        {
+            _Analyzer.Stop();
+        }
+
+        private VNADevice _Connect(string model)
+        {
+            var vna = VNADevice.CreateVNADevice(model);
+            vna.ConnectString = $"TCPIP0::127.0.0.1::{_Port}::SOCKET";
+            vna.Timeout = TimeSpan.FromSeconds(2);
+            Assert.True(vna.Reconnect());
+            return vna;
+        }
+
+        private static CatVnaChannel _Channel(int id, params SParameterEnum[] measured)
+        {
+            return new CatVnaChannel()
+            {
+                ChannelID = id, Start = 3e9, Stop = 4e9, Points = 51, IFBW = 1000, Power = -5,
+                Measurements = measured.Select((x, i) => new CatVnaMeasurement() { MeasID = i + 1, Param = x, Format = SParameterFormatEnum.LogMag, PDIV = 4, RPOS = 10 }).ToList(),
+            };
+        }
+
+        [Theory]
+        [InlineData("E5071C", typeof(E5071C))]
+        [InlineData("ZND", typeof(ZND))]
+        [InlineData("485", typeof(ITest485))]
+        [InlineData("CAT", typeof(VNA.CatDevice))]
+        public void DriverReadsStateAxisAndTraces(string model, Type driver)
+        {
+            var vna = _Connect(model);
+            Assert.IsType(driver, vna);
+
+            Assert.True(vna.UpdateState(1));
+            Assert.Equal(new[] { 1e9, 2e9, 201, 30000, 0 }, new[] { vna.State.Start, vna.State.Stop, vna.State.Points, vna.State.IFBW, vna.State.Power });
+            Assert.Equal("S11,S21,S12,S22", string.Join(",", vna.State.Traces.Select(x => x.Param)));
+            Assert.All(vna.State.Traces, x => Assert.Equal(9, x.Markers.Count));
+            Assert.Equal(201, vna.AxisX.Length);
+
+            Assert.True(vna.UpdateData(1));
+            Assert.Equal(4, vna.TraceCollection.Traces.Count);
+            var s21 = vna.TraceCollection.GetTrace(SParameterEnum.S21);
+            Assert.Equal(201, s21.Points);
+            Assert.True(s21.DB[100] > -1 && s21.DB[0] < -10);
+
+            vna.Term();
+            Assert.False(vna.IsConnected);
+            Assert.False(vna.UpdateState(1));
+        }
+
+        [Fact]
+        public void E5071CWritesAChannelSetupThatIsReadBackOnThatChannel()
+        {
+            var vna = _Connect("E5071C");
+            Assert.True(vna.SetVnaState(2, _Channel(2, SParameterEnum.S11, SParameterEnum.S21, SParameterEnum.S12, SParameterEnum.S22)));
+
+            Assert.True(vna.UpdateState(2));
+            Assert.Equal(new[] { 3e9, 4e9, 51, 1000, -5 }, new[] { vna.State.Start, vna.State.Stop, vna.State.Points, vna.State.IFBW, vna.State.Power });
+            Assert.Equal(4, vna.State.Traces[1].Scale.PDiv);
+            Assert.True(vna.UpdateData(2));
+            Assert.All(vna.TraceCollection.Traces, x => Assert.Equal(51, x.Points));
+
+            Assert.True(vna.UpdateState(1));
+            Assert.Equal(201, vna.State.Points);
+        }
+
+        [Fact]
+        public void E5071CSendsTheSegmentsOfASegmentSweep()
+        {
+            var vna = _Connect("E5071C");
+            var channel = _Channel(1, SParameterEnum.S21);
+            channel.SweepType = CatVnaSweepType.Segment;
+            channel.Segments = new List<CatVnaSegment>()
+            {
+                new CatVnaSegment() { Start = 1e9, Stop = 1.2e9, Points = 10, IFBW = 1000 },
+                new CatVnaSegment() { Start = 1.5e9, Stop = 2e9, Points = 20, IFBW = 1000 },
+            };
+            Assert.True(vna.SetVnaState(1, channel));
+
+            Assert.True(vna.UpdateState(1));
+            Assert.Equal(30, vna.AxisX.Length);
+            Assert.Equal(1.5e9, vna.AxisX[10]);
+            Assert.True(vna.UpdateData(1));
+            Assert.Equal(30, Assert.Single(vna.TraceCollection.Traces).Points);
+        }
+
+        [Fact]
+        public void NothingListeningOrAnUnknownModelIsHarmless()
+        {
+            var vna = VNADevice.CreateVNADevice("E5071C");
+            vna.ConnectString = "TCPIP0::127.0.0.1::1::SOCKET";
+            Assert.False(vna.Reconnect());
+            Assert.False(vna.IsConnected);
+            Assert.False(vna.UpdateState(1));
+            Assert.Null(VNADevice.CreateVNADevice("N5230"));
+        }
+    }
+}
