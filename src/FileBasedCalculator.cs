@@ -963,7 +963,7 @@ namespace CALRAZO
                     var newis = new FileInfo(System.IO.Path.Combine(dir.FullName, dir.Name + "state.xlsx"));
                     // A folder holding both the DLL and a state.xlsx file is an Calrazo model.
                     // Otherwise vch.xlsx marks a VCH model and a plain .xlsx file marks a Normal
-                    // model.
+                    // model; a folder holding both is VCH, as _LoadState reads it.
                     if (newdi.Exists && newis.Exists)
                     {
                         _Modes.Add(dir.Name, UnitMode.Calrazo);
@@ -976,7 +976,7 @@ namespace CALRAZO
                             _Modes.Add(dir.Name, UnitMode.VCH);
                         }
                         newis = new FileInfo(System.IO.Path.Combine(dir.FullName, dir.Name + ".xlsx"));
-                        if (newis.Exists)
+                        if (newis.Exists && !_Modes.ContainsKey(dir.Name))
                         {
                             _Modes.Add(dir.Name, UnitMode.Normal);
                         }

@@ -307,7 +307,7 @@ namespace CALRAZO
                 foreach (var tr in IoC.Calculator.Standard.Traces)
                 {
                     // A standard trace whose parameter is not measured by the analyzer is skipped
-                    // when traces are added, but it still takes an ID in the data update below.
+                    // here and in the data update below.
                     var t = vna.State.Traces.FirstOrDefault(x => x.Param == tr.Param);
                     if (t != null)
                     {
@@ -327,7 +327,7 @@ namespace CALRAZO
             // The counter is reset so the data IDs start again after the analyzer traces, matching
             // the IDs assigned above.
             TracesCount = IoC.VNA.State.Traces.Count;
-            IoC.MainChart.UpdateTraceData(IoC.Calculator.Standard.Traces.Select(x => new TraceData() { MeasID = ++TracesCount, X = x.AxisX, Y = x.DB })).ConfigureAwait(false);
+            IoC.MainChart.UpdateTraceData(IoC.Calculator.Standard.Traces.Where(x => vna.State.Traces.Any(t => t.Param == x.Param)).Select(x => new TraceData() { MeasID = ++TracesCount, X = x.AxisX, Y = x.DB })).ConfigureAwait(false);
         }
 
         #endregion

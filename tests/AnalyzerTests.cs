@@ -106,6 +106,33 @@ namespace CALRAZO.Tests
         }
 
         [Fact]
+        public void SchedulerSetsTheAnalyzerUpFromTheCurrentChannelAndForwardsCalibration()
+        {
+            var calculator = Models.Vch(Files.NewFolder());
+            calculator.LoadModel("V1");
+            calculator.LoadChannel("CH1");
+            var vna = _Connect("E5071C");
+
+            Models.WithScheduler(calculator, vna, null, () =>
+            {
+                var scheduler = IoC.MeasureScheduler;
+                Assert.True(scheduler.SetVnaState("CH1"));
+                Assert.False(scheduler.SetVnaState("CH2"));
+                Assert.True(scheduler.SelectCalkit("CH1", "85033E"));
+                Assert.False(scheduler.UpdateCalkitList());
+                Assert.True(scheduler.ECalibrate("CH1", ""));
+                Assert.False(scheduler.ECalibrate("CH2", ""));
+                Assert.True(scheduler.MecCalibrate("CH1", ""));
+                Assert.True(scheduler.MecRTCalibrate("CH1", ""));
+            });
+
+            Assert.True(vna.UpdateState(1));
+            Assert.Equal(new[] { 1e9, 2e9, 21, 30000, 10 }, new[] { vna.State.Start, vna.State.Stop, vna.State.Points, vna.State.IFBW, vna.State.Power });
+            Assert.Equal("S11,S21,S12,S22", string.Join(",", vna.State.Traces.Select(x => x.Param)));
+            Assert.Equal(11, vna.AxisX.Length);
+        }
+
+        [Fact]
         public void NothingListeningOrAnUnknownModelIsHarmless()
         {
             var vna = VNADevice.CreateVNADevice("E5071C");

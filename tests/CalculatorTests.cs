@@ -1,10 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Numerics;
+using System.Threading.Tasks;
 using ChahoFW;
+using ChahoFW.Client.Chart;
+using ChahoFW.Common;
+using ChahoFW.UIControlsLibrary;
+using VnaStandIn;
 using Xunit;
 using static CALRAZO.Tests.Files;
+using static CALRAZO.Tests.Models;
 
 namespace CALRAZO.Tests
 {
@@ -13,52 +20,203 @@ namespace CALRAZO.Tests
     {
         private readonly string _Units = NewFolder();
 
-        /// <summary>
-        /// VCH model V1: two shared segments 1000-1400 MHz (5 points) and 1500-2000 MHz (6 points),
-        /// channel CH1 1000-2000 MHz at 21 points.
-        /// </summary>
-        private ICalculator _VchModel()
-        {
-            Workbook(Path.Combine(_Units, "V1", "V1vch.xlsx"),
-                ("Segments", new[] { Row("Channel", "Start", "Stop", "Points", "IFBW", "Power", "Decifactor", "Smooth", "Noise"),
-                    Row(null, 1000, 1400, 5, 30, 0, 1, 3, -80), Row(null, 1500, 2000, 6, 30, 0, 2, 3, -80) }),
-                ("Channels", new[] { Row("VNA", "Channel", "Start", "Stop", "Points"), Row(1, "CH1", 1000, 2000, 21) }),
-                ("Limits", new[] { Row("Channel", "Param", "Type", "StartX", "StopX", "StartY", "StopY"), Row(null, "S21", "UPPER", 1000, 2000, 0, 0) }),
-                ("Markers", new[] { Row("Channel", "Param", "X", "Min", "Max"), Row("CH1", "S21", 1450, -5, -4) }),
-                ("Statistics", new[] { Row("Channel", "Param", "StartX", "StopX"), Row(null, "S21", 1000, 1400) }));
-            var calculator = Calculator.NewCalculator("File", _Units);
-            calculator.Init();
-            return calculator;
-        }
+        private static readonly double[] SegmentHz = new[] { 1000, 1100, 1200, 1300, 1400, 1500, 1600, 1700, 1800, 1900, 2000.0 }.Select(x => x * 1e6).ToArray();
 
-        private static TraceCollection _Traces(double[] hz, Func<double, double> db)
+        private static readonly double[] ChannelHz = Enumerable.Range(0, 21).Select(i => 1e9 + 5e7 * i).ToArray();
+
+        [Fact]
+        public void ModelListTellsCalrazoVchAndNormalFoldersApart()
         {
-            var traces = new TraceCollection();
-            foreach (var param in new[] { SParameterEnum.S11, SParameterEnum.S21, SParameterEnum.S12, SParameterEnum.S22 })
-            {
-                var trace = new Trace() { Param = param, MeasID = (int)param };
-                trace.SetSData(hz, hz.Select(f => new Complex(Math.Pow(10, db(f) / 20), 0)).ToArray());
-                traces.Traces.Add(trace);
-            }
-            return traces;
+            Vch(_Units);
+            Normal(_Units);
+            Workbook(Path.Combine(_Units, "C3", "C3state.xlsx"), ("Screws", new[] { Row("ID") }));
+            File.WriteAllText(Path.Combine(_Units, "C3", "C3.dll"), "");
+            Workbook(Path.Combine(_Units, "W", "Wvch.xlsx"), ("Segments", new[] { Row("Channel") }));
+            Workbook(Path.Combine(_Units, "W", "W.xlsx"), ("Channels", new[] { Row("VNA") }));
+            Directory.CreateDirectory(Path.Combine(_Units, "X"));
+
+            Assert.True(New(_Units).ListAvailableModels(out string[] models));
+            Assert.Equal(new[] { "C3", "FILTER", "V1", "W" }, models.OrderBy(x => x));
         }
 
         [Fact]
-        public void VchModelInterpolatesTracesOntoTheChannelAxis()
+        public void VchModelInterpolatesMatchingTracesOntoTheChannelAxis()
         {
-            var calculator = _VchModel();
+            var calculator = Vch(_Units);
             Assert.True(calculator.LoadModel("V1"));
             Assert.Equal(UnitMode.VCH, calculator.CurrentMode);
             Assert.True(calculator.LoadChannel("CH1"));
-            var hz = new[] { 1000, 1100, 1200, 1300, 1400, 1500, 1600, 1700, 1800, 1900, 2000.0 }.Select(x => x * 1e6).ToArray();
 
-            Assert.True(calculator.Cal(_Traces(hz, f => -(f - 1e9) / 1e8), out TraceCollection result, new double[] { 0, 0 }));
-
+            Assert.True(calculator.Cal(Traces(SegmentHz, f => -(f - 1e9) / 1e8), out TraceCollection result, new double[] { 0, 0 }));
             var s21 = result.GetTrace(SParameterEnum.S21);
             Assert.Equal(21, s21.Points);
             Assert.Equal(1450e6, s21.AxisX[9], 3);
             Assert.Equal(-4.5, s21.DB[9], 6);
-            Assert.False(calculator.Cal(_Traces(hz.Take(10).ToArray(), f => -1), out result, new double[] { 0, 0 }));
+
+            Assert.False(calculator.Cal(Traces(SegmentHz.Take(10).ToArray(), f => -1), out result, new double[] { 0, 0 }));
+        }
+
+        [Fact]
+        public void TestRatesLimitsThenMarkers()
+        {
+            Assert.Equal(TestResultEnum.Error, New(_Units).Test(Traces(ChannelHz, f => -4.5)));
+            var calculator = Vch(_Units);
+            calculator.LoadModel("V1");
+            calculator.LoadChannel("CH1");
+
+            Assert.Equal(TestResultEnum.Passed, calculator.Test(Traces(ChannelHz, f => -4.5)));
+            Assert.Equal(TestResultEnum.Failed, calculator.Test(Traces(ChannelHz, f => -3)));
+            Assert.Equal(TestResultEnum.Failed, calculator.Test(Traces(ChannelHz, f => f < 1.6e9 ? -4.5 : 1)));
+        }
+
+        [Fact]
+        public void ChannelsShareBlankChannelRowsAndReplaceSharedStatistics()
+        {
+            var calculator = (Calculator)Vch(_Units);
+            calculator.LoadModel("V1");
+
+            calculator.LoadChannel("CH1");
+            Assert.Single(calculator.Limits);
+            Assert.Single(calculator.Markers);
+            Assert.Equal(1400e6, Assert.Single(calculator.CurrentChannelStatisticses).StopX);
+
+            calculator.LoadChannel("CH2");
+            Assert.Single(calculator.Limits);
+            Assert.Empty(calculator.Markers);
+            Assert.Equal(2000e6, Assert.Single(calculator.CurrentChannelStatisticses).StopX);
+        }
+
+        [Fact]
+        public void StatisticsOfTheConfiguredRange()
+        {
+            var calculator = Vch(_Units);
+            calculator.LoadModel("V1");
+            calculator.LoadChannel("CH1");
+            var traces = Traces(ChannelHz, f => f <= 1.2e9 ? -1 : -3);
+            var data = traces.Traces.Select(x => new TraceData() { SParam = x.Param }).ToArray();
+
+            Assert.True(calculator.CalStatistics(traces, ref data));
+
+            var s21 = data[1];
+            Assert.True(s21.Statistics);
+            Assert.Equal(2, s21.P2p, 6);
+            Assert.Equal((5 * -1 + 4 * -3) / 9.0, s21.Mean, 6);
+            Assert.True(s21.Dev > 0.9 && s21.Dev < 1.1);
+            Assert.False(data[0].Statistics);
+        }
+
+        [Fact]
+        public void NormalModelLoadsWithoutAListingAndWakesItsModuleOnTheStandard()
+        {
+            var calculator = Normal(_Units);
+            Assert.True(calculator.LoadModel("FILTER"));
+            Assert.Equal(UnitMode.Normal, calculator.CurrentMode);
+            var channels = calculator.Channels;
+            Assert.Equal(new[] { "T12", "T2" }, channels.Select(x => x.CalMode.ToString()));
+            Assert.Equal(new[] { -5.0, 10000 }, new[] { channels[0].Power, channels[0].IFBW });
+            Assert.Equal(ReCalType.AnyReCal, channels[0].ReCalType);
+
+            Assert.True(calculator.LoadChannel("CH1"));
+            Assert.Equal(11, calculator.Standard.GetTrace(SParameterEnum.S21).Points);
+            Assert.True(calculator.IsLoaded);
+            Assert.False(calculator.LoadChannel("CH2"));
+        }
+
+        [Fact]
+        public void NormalModelValuesFollowTheMeasuredTraces()
+        {
+            var calculator = Normal(_Units);
+            calculator.LoadModel("FILTER");
+            calculator.LoadChannel("CH1");
+
+            Assert.True(calculator.Cal(Measured(Filter(1500)), out Dictionary<string, double> values));
+            Assert.Equal(new[] { "CP1", "CT1", "FQ1", "RJ1" }, values.Keys.OrderBy(x => x));
+            Assert.All(values.Values, x => Assert.Equal(0, x, 9));
+
+            Assert.True(calculator.Cal(Measured(Filter(1600)), out values));
+            Assert.Equal(100, values["FQ1"], 9);
+            Assert.Equal(0, values["CP1"], 9);
+            Assert.True(values["RJ1"] > 0);
+            Assert.Equal(11, calculator.FTraces.GetTrace(SParameterEnum.S21).Points);
+            Assert.Equal(TestResultEnum.Passed, calculator.Test(Measured(Filter(1500))));
+            Assert.Equal(TestResultEnum.Failed, calculator.Test(Measured(Filter(1600))));
+        }
+
+        [Fact]
+        public void NormalModelAppliesTheReloadedCalibrationAndRecalculatesTheStandard()
+        {
+            var calculator = Normal(_Units);
+            calculator.LoadModel("FILTER");
+            calculator.LoadChannel("CH1");
+            var uk = Path.Combine(_Units, "FILTER", "FILTER-CH1-uk.s2p");
+            TouchStone(uk, Mhz, (f, c) => new Complex(0.5, 0));
+            Assert.True(calculator.ReLoadUK(uk, calculator.CurrentChannel));
+            var measured = Measured(Filter(1600));
+
+            Assert.True(calculator.Cal(measured, out TraceCollection corrected));
+            Assert.Equal(measured.GetTrace(SParameterEnum.S21).Data[3] * 2, corrected.GetTrace(SParameterEnum.S21).Data[3]);
+
+            Assert.True(calculator.Recal(measured));
+            Assert.Equal(measured.GetTrace(SParameterEnum.S22).Data[3], calculator.FStdTraces.GetTrace(SParameterEnum.S22).Data[3]);
+        }
+
+        [Fact]
+        public void UnknownModelNoModelOrABrokenModuleIsRefused()
+        {
+            Vch(_Units);
+            Workbook(Path.Combine(_Units, "C3", "C3state.xlsx"), ("Screws", new[] { Row("ID") }));
+            File.WriteAllText(Path.Combine(_Units, "C3", "C3.dll"), "not a module");
+            var calculator = New(_Units);
+            Assert.False(calculator.LoadChannel("CH1"));
+            Assert.False(calculator.LoadModel("NONE"));
+            Assert.False(calculator.LoadModel("C3"));
+        }
+
+        private class Chart : ISParaChart
+        {
+            public List<TraceConfig> Traces { get; } = new List<TraceConfig>();
+            public List<TraceData> Data { get; } = new List<TraceData>();
+            public IEnumerable<TraceConfig> TraceCollection => Traces;
+            public Task SetTraces(IEnumerable<TraceConfig> traces) => Task.CompletedTask;
+            public Task AddTraces(IEnumerable<TraceConfig> traces) { Traces.AddRange(traces); return Task.CompletedTask; }
+            public Task UpdateTraceData(IEnumerable<TraceData> traces) { Data.AddRange(traces); return Task.CompletedTask; }
+            public Task SetAxisX(double[] axisX) => Task.CompletedTask;
+            public Task UpdateIFBWAsync(double ifbw) => Task.CompletedTask;
+            public Task ClearAllLimitLines() => Task.CompletedTask;
+            public Task ClearAllMarkers() => Task.CompletedTask;
+            public Task AddLimitLinesAsync(IEnumerable<LimitLineConfig> lines) => Task.CompletedTask;
+            public Task AddMarkersAsync(IEnumerable<MarkerConfig> markers) => Task.CompletedTask;
+        }
+
+        [Fact]
+        public void StandardTracesGoOnTheChartOnceAndTheirDataUnderTheSameIDs()
+        {
+            var calculator = Normal(_Units);
+            calculator.LoadModel("FILTER");
+            calculator.LoadChannel("CH1");
+            var analyzer = new Analyzer();
+            var vna = VNADevice.CreateVNADevice("E5071C");
+            vna.ConnectString = $"TCPIP0::127.0.0.1::{analyzer.Start(0)}::SOCKET";
+            vna.Timeout = TimeSpan.FromSeconds(2);
+            vna.Reconnect();
+            vna.SetVnaState(1, new CAT.VNA.CatVnaChannel()
+            {
+                ChannelID = 1, Start = 1e9, Stop = 2e9, Points = 11,
+                Measurements = new[] { SParameterEnum.S21, SParameterEnum.S22 }.Select(x => new CAT.VNA.CatVnaMeasurement() { Param = x }).ToList(),
+            });
+            vna.UpdateState(1);
+            var chart = new Chart();
+
+            WithScheduler(calculator, vna, chart, () =>
+            {
+                IoC.MeasureScheduler.SetStand(true);
+                IoC.MeasureScheduler.SetStand(false);
+            });
+            analyzer.Stop();
+
+            Assert.Equal(new[] { 3, 4 }, chart.Traces.Select(x => x.MeasID));
+            Assert.Equal(4, chart.Data.Count);
+            Assert.All(chart.Data, d => Assert.Equal(calculator.Standard.GetTrace(chart.Traces.Single(x => x.MeasID == d.MeasID).Param).DB, d.Y));
         }
     }
 }
