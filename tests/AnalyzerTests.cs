@@ -55,7 +55,7 @@ namespace CALRAZO.Tests
             Assert.True(vna.UpdateState(1));
             Assert.Equal(new[] { 1e9, 2e9, 201, 30000, 0 }, new[] { vna.State.Start, vna.State.Stop, vna.State.Points, vna.State.IFBW, vna.State.Power });
             Assert.Equal("S11,S21,S12,S22", string.Join(",", vna.State.Traces.Select(x => x.Param)));
-            Assert.All(vna.State.Traces, x => Assert.Equal(9, x.Markers.Count));
+            Assert.All(vna.State.Traces, x => Assert.Equal((SParameterFormatEnum.LogMag, 10.0, 9), (x.Format, x.Scale.PDiv, x.Markers.Count)));
             Assert.Equal(201, vna.AxisX.Length);
 
             Assert.True(vna.UpdateData(1));
