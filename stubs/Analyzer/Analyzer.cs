@@ -252,8 +252,9 @@ namespace VnaStandIn
             }
             if ((m = Regex.Match(header, @"^DISPLAY:WINDOW(\d*):TRACE:CATALOG\?$")).Success)
             {
-                var traces = _GetChannel(_Id(m.Groups[1])).Traces;
-                return _Line("'" + string.Join(",", traces.Select((t, i) => $"{i + 1},Trc{_Numbered().First(x => x.Trace == t).Number}")) + "'");
+                int id = _Id(m.Groups[1]);
+                _GetChannel(id);
+                return _Line("'" + string.Join(",", _Numbered().Where(x => x.Channel == id).Select((x, i) => $"{i + 1},Trc{x.Number}")) + "'");
             }
             if ((m = Regex.Match(header, @"^CALCULATE(\d*):PARAMETER:SELECT$")).Success)
             {

@@ -120,12 +120,11 @@ namespace Keysight.Visa
             var bytes = ReadLineBinaryBlockOfByte();
             return Enumerable.Range(0, bytes.Length / 8).Select(i =>
             {
-                var value = bytes.Skip(8 * i).Take(8).ToArray();
                 if (BitConverter.IsLittleEndian)
                 {
-                    Array.Reverse(value);
+                    Array.Reverse(bytes, 8 * i, 8);
                 }
-                return BitConverter.ToDouble(value, 0);
+                return BitConverter.ToDouble(bytes, 8 * i);
             }).ToArray();
         }
 
