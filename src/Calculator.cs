@@ -251,8 +251,9 @@ namespace CALRAZO
             Markers = null;
             Channels = null;
             Channel = string.Empty;
-            // True only when both the model and its state were loaded.
-            var loaded = _LoadModel(model) && _LoadState(model);
+            // Both always run, so a failed module load still clears the previous model's state; true
+            // only when both succeed.
+            var loaded = _LoadModel(model) & _LoadState(model);
             // Raises ModelChanged, not ModeChanged; ModeChanged fires from the CurrentMode setter
             // only when the value actually changes.
             FireModeChangedEvent();
@@ -445,6 +446,7 @@ namespace CALRAZO
                 var fi = new FileInfo(Path.Combine(ConnectString, model, model + "state.xlsx"));
                 if (fi.Exists)
                 {
+                    CheckEbable();
                     // The mode is set before the sheets are read, so it stays Calrazo even when
                     // reading fails later and this method returns false.
                     CurrentMode = UnitMode.Calrazo;
@@ -499,7 +501,7 @@ namespace CALRAZO
                 fi = new FileInfo(Path.Combine(ConnectString, model, model + "vch.xlsx"));
                 if (fi.Exists)
                 {
-                    // Called before the mode switches to VCH, so it sees the previous CurrentMode.
+                    // Every mode that reads a Statistics sheet creates the statistics engines.
                     CheckEbable();
                     CurrentMode = UnitMode.VCH;
 
@@ -533,6 +535,7 @@ namespace CALRAZO
                 fi = new FileInfo(Path.Combine(ConnectString, model, model + ".xlsx"));
                 if (fi.Exists)
                 {
+                    CheckEbable();
                     CurrentMode = UnitMode.Normal;
 
                     using (var package = new ExcelPackage(fi))

@@ -232,8 +232,6 @@ namespace CALRAZO
                 }
                 else
                 {
-                    UkTrace = collection;
-
                     if (UK.ContainsKey(Model))
                     {
                         var dictionary = UK[Model];
@@ -253,7 +251,8 @@ namespace CALRAZO
                         UK.Add(Model, dict);
                     }
 
-                    // This is a reference comparison, so it only matches the channel config object
+                    // Only the current channel's reload replaces the calibration in use. This is a
+                    // reference comparison, so it only matches the channel config object
                     // that is currently loaded.
                     if (CurrentChannel == channelconfig)
                     {
@@ -833,10 +832,14 @@ namespace CALRAZO
                 {
                     return false;
                 }
-                return _LoadChannel(channel, tc);
+                // Once its standard is woken, a Normal channel reads its calibration below like the
+                // other modes.
+                if (!_LoadChannel(channel, tc))
+                {
+                    return false;
+                }
             }
-            else
-                if (cchannel.CalMode != DateCalMode.NORMAL)
+            if (cchannel.CalMode != DateCalMode.NORMAL)
             {
                 // The calibration file is read from disk only when this model and channel are not
                 // already cached.

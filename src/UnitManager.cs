@@ -161,6 +161,8 @@ namespace CALRAZO
                 using (ExcelPackage package = new ExcelPackage(fileInfo))
                 {
                     UnitConfig config = index;
+                    // The MD5 stands only for a complete load.
+                    config.MD5 = null;
                     config.Screws.Clear();
                     config.Limits.Clear();
                     config.Markers.Clear();

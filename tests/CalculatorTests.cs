@@ -103,6 +103,14 @@ namespace CALRAZO.Tests
             Assert.Equal((5 * -1 + 4 * -3) / 9.0, s21.Mean, 6);
             Assert.True(s21.Dev > 0.9 && s21.Dev < 1.1);
             Assert.False(data[0].Statistics);
+
+            var normal = Normal(_Units);
+            normal.LoadModel("FILTER");
+            normal.LoadChannel("CH1");
+            var measured = Measured(Filter(1500));
+            data = measured.Traces.Select(x => new TraceData() { SParam = x.Param }).ToArray();
+            Assert.True(normal.CalStatistics(measured, ref data));
+            Assert.Equal(10 * Math.Log10(2), data.Single(x => x.SParam == SParameterEnum.S21).P2p, 6);
         }
 
         [Fact]
@@ -143,18 +151,26 @@ namespace CALRAZO.Tests
         }
 
         [Fact]
-        public void NormalModelAppliesTheReloadedCalibrationAndRecalculatesTheStandard()
+        public void NormalChannelAppliesItsCalibrationReloadsOnlyItsOwnAndRecalculatesTheStandard()
         {
             var calculator = Normal(_Units);
             calculator.LoadModel("FILTER");
-            calculator.LoadChannel("CH1");
-            var uk = Path.Combine(_Units, "FILTER", "FILTER-CH1-uk.s2p");
-            TouchStone(uk, Mhz, (f, c) => new Complex(0.5, 0));
-            Assert.True(calculator.ReLoadUK(uk, calculator.CurrentChannel));
+            TouchStone(Path.Combine(_Units, "FILTER", "FILTER-CH1-uk.s2p"), Mhz, (f, c) => new Complex(0.5, 0));
+            Assert.True(calculator.LoadChannel("CH1"));
             var measured = Measured(Filter(1600));
+            var s21 = measured.GetTrace(SParameterEnum.S21).Data[3];
 
             Assert.True(calculator.Cal(measured, out TraceCollection corrected));
-            Assert.Equal(measured.GetTrace(SParameterEnum.S21).Data[3] * 2, corrected.GetTrace(SParameterEnum.S21).Data[3]);
+            Assert.Equal(s21 * 2, corrected.GetTrace(SParameterEnum.S21).Data[3]);
+
+            var uk = Path.Combine(NewFolder(), "uk.s2p");
+            TouchStone(uk, Mhz, (f, c) => new Complex(0.25, 0));
+            Assert.True(calculator.ReLoadUK(uk, calculator.Channels[1]));
+            calculator.Cal(measured, out corrected);
+            Assert.Equal(s21 * 2, corrected.GetTrace(SParameterEnum.S21).Data[3]);
+            Assert.True(calculator.ReLoadUK(uk, calculator.CurrentChannel));
+            calculator.Cal(measured, out corrected);
+            Assert.Equal(s21 * 4, corrected.GetTrace(SParameterEnum.S21).Data[3]);
 
             Assert.True(calculator.Recal(measured));
             Assert.Equal(measured.GetTrace(SParameterEnum.S22).Data[3], calculator.FStdTraces.GetTrace(SParameterEnum.S22).Data[3]);
@@ -164,12 +180,15 @@ namespace CALRAZO.Tests
         public void UnknownModelNoModelOrABrokenModuleIsRefused()
         {
             Vch(_Units);
-            Workbook(Path.Combine(_Units, "C3", "C3state.xlsx"), ("Screws", new[] { Row("ID") }));
-            File.WriteAllText(Path.Combine(_Units, "C3", "C3.dll"), "not a module");
-            var calculator = New(_Units);
+            Workbook(Path.Combine(_Units, "N2", "N2.xlsx"), ("Channels", new[] { Row("VNA") }));
+            File.WriteAllText(Path.Combine(_Units, "N2", "N2.dll"), "not a module");
+            var calculator = (Calculator)New(_Units);
             Assert.False(calculator.LoadChannel("CH1"));
+            Assert.True(calculator.LoadModel("V1"));
             Assert.False(calculator.LoadModel("NONE"));
-            Assert.False(calculator.LoadModel("C3"));
+            Assert.Null(calculator.Segs);
+            Assert.Null(calculator.Statisticses);
+            Assert.False(calculator.LoadModel("N2"));
         }
 
         private class Chart : ISParaChart

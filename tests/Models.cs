@@ -34,7 +34,8 @@ namespace CALRAZO.Tests
 
         /// <summary>
         /// Normal model FILTER with its module and standard FILTER-CH1.s2p (a resonance at 1500
-        /// MHz); CH1 is calibrated on ports 1 and 2, CH2 on port 2 and has no standard file.
+        /// MHz) and S21 statistics over 1400-1600 MHz; CH1 is calibrated on ports 1 and 2, CH2 on port 2
+        /// and has no standard file.
         /// </summary>
         public static ICalculator Normal(string units)
         {
@@ -43,7 +44,8 @@ namespace CALRAZO.Tests
                 ("Channels", new[] { Row("VNA", "Channel", "Start", "Stop", "Points", "Power", "IFBW", "ReCal", "", "Port1", "Port2", "Port3", "Port4"),
                     Row(1, "CH1", 1000, 2000, 11, -5, 10, "ANY", null, "CAL", "CAL"), Row(1, "CH2", 1000, 2000, 11, -5, 10, null, null, null, "CAL") }),
                 ("Limits", new[] { Row("Channel", "Param", "Type", "StartX", "StopX", "StartY", "StopY"), Row(null, "S21", "LOWER", 1450, 1550, -3, -3) }),
-                ("Markers", new[] { Row("Channel", "Param", "X", "Min", "Max"), Row(null, "S11", 1500, -40, -10) }));
+                ("Markers", new[] { Row("Channel", "Param", "X", "Min", "Max"), Row(null, "S11", 1500, -40, -10) }),
+                ("Statistics", new[] { Row("Channel", "Param", "StartX", "StopX"), Row(null, "S21", 1400, 1600) }));
             TouchStone(Path.Combine(units, "FILTER", "FILTER-CH1.s2p"), Mhz, Filter(1500));
             return New(units);
         }

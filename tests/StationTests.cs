@@ -129,10 +129,18 @@ namespace CALRAZO.Tests
             Assert.True(IoC.UnitManager.UpdateConfig(a));
             Assert.Empty(a.Screws);
 
-            StationFixture.UnitWorkbook(_Station.Path("Units", "A", "A.xlsx"), 1, true);
+            var path = _Station.Path("Units", "A", "A.xlsx");
+            StationFixture.UnitWorkbook(path, 1, true);
             Assert.True(IoC.UnitManager.UpdateConfig(a));
             Assert.Equal("S1", Assert.Single(a.Screws).ScrewID);
             Assert.Single(a.Limits);
+
+            var good = File.ReadAllBytes(path);
+            StationFixture.UnitWorkbook(path, 3, false);
+            Assert.False(IoC.UnitManager.UpdateConfig(a));
+            File.WriteAllBytes(path, good);
+            Assert.True(IoC.UnitManager.UpdateConfig(a));
+            Assert.Single(a.Markers);
 
             Assert.False(IoC.UnitManager.UpdateConfig(IoC.UnitManager.Indexes.First(x => x.Name == "B")));
         }
