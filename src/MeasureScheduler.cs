@@ -406,6 +406,12 @@ namespace CALRAZO
             // empty and the total zero, so the division yields NaN rather than throwing.
             IoC.DataCenter.SetFpsAsync((1000 * TriggerTimes.Count) / ToltalTime, SchedulerType.Vna);
             LastTriggerTime = compTime;
+            // The calculation loop runs only while AutoRefresh is on, so in Single mode one trigger
+            // calculates once itself.
+            if (!AutoRefresh)
+            {
+                _Cal();
+            }
             return true;
         }
 
