@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using CAT.VNA;
 using ChahoFW;
 using VnaStandIn;
@@ -31,6 +34,19 @@ namespace CALRAZO.Tests
             vna.Timeout = TimeSpan.FromSeconds(2);
             Assert.True(vna.Reconnect());
             return vna;
+        }
+
+        /// <summary>
+        /// Sends one line to the analyzer on a connection of its own and reads one answer line.
+        /// </summary>
+        private string _Ask(string line)
+        {
+            using (var client = new TcpClient("127.0.0.1", _Port) { ReceiveTimeout = 5000 })
+            {
+                var bytes = Encoding.ASCII.GetBytes(line + "\n");
+                client.GetStream().Write(bytes, 0, bytes.Length);
+                return new StreamReader(client.GetStream()).ReadLine();
+            }
         }
 
         private static CatVnaChannel _Channel(int id, params SParameterEnum[] measured)
@@ -130,6 +146,14 @@ namespace CALRAZO.Tests
             Assert.Equal(new[] { 1e9, 2e9, 21, 30000, 10 }, new[] { vna.State.Start, vna.State.Stop, vna.State.Points, vna.State.IFBW, vna.State.Power });
             Assert.Equal("S11,S21,S12,S22", string.Join(",", vna.State.Traces.Select(x => x.Param)));
             Assert.Equal(11, vna.AxisX.Length);
+        }
+
+        [Fact]
+        public void AQueryTheAnalyzerCannotParseGoesUnansweredAndItKeepsServing()
+        {
+            var vna = _Connect("E5071C");
+            Assert.False(vna.UpdateData(1));
+            Assert.Equal("1", _Ask(":CALCulate1:TRACe:DATA:MSData? \"\";*OPC?"));
         }
 
         [Fact]

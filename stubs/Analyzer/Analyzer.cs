@@ -114,10 +114,19 @@ namespace VnaStandIn
                     {
                         foreach (var command in line.Split(';').Select(x => x.Trim()).Where(x => x.Length > 0))
                         {
-                            byte[] reply;
+                            byte[] reply = null;
                             lock (_Channels)
                             {
-                                reply = _Handle(command);
+                                try
+                                {
+                                    reply = _Handle(command);
+                                }
+                                catch (Exception e)
+                                {
+                                    // An analyzer does not die on a command it cannot parse: it is
+                                    // logged and goes unanswered.
+                                    Console.Error.WriteLine($"Analyzer stand-in: cannot handle [{command}]: {e.Message}");
+                                }
                             }
                             if (reply != null)
                             {
