@@ -416,6 +416,113 @@ namespace CALRAZO
             return true;
         }
 
+        /// <summary>
+        /// Kits are numbered from 1: each is selected on channel 1 to read its label, up to the
+        /// first number the analyzer does not keep, and the kit selected before is selected again.
+        /// </summary>
+        public override string[] UpdateCalkitList()
+        {
+            int? selected = ReadInt(":SENSe1:CORRection:COLLect:CKIT?");
+            if (selected.HasValue == false)
+                return null;
+
+            List<string> kits = new List<string>();
+            // The analyzer holds 30 kits at the most.
+            for (int i = 1; i <= 30; i++)
+            {
+                if (SendCommand($":SENSe1:CORRection:COLLect:CKIT {i}") == false)
+                    return null;
+
+                if (ReadInt(":SENSe1:CORRection:COLLect:CKIT?") != i)
+                    break;
+
+                string label = ReadString(":SENSe1:CORRection:COLLect:CKIT:LABel?");
+                if (label == null)
+                    return null;
+
+                kits.Add(label);
+            }
+
+            if (SendCommandAndWaitUntilDone($":SENSe1:CORRection:COLLect:CKIT {selected.Value}") == false)
+                return null;
+
+            return kits.ToArray();
+        }
+
+        public override bool SelectCalkit(int chID, string calkit)
+        {
+            string[] kits = UpdateCalkitList();
+            int index = kits == null ? -1 : Array.IndexOf(kits, calkit);
+            if (index < 0)
+                return false;
+
+            return SendCommandAndWaitUntilDone($":SENSe{chID}:CORRection:COLLect:CKIT {index + 1}");
+        }
+
+        /// <summary>
+        /// One port gives a 1-port calibration and n ports a full n-port one; the ECal module turns
+        /// the correction on when it is done.
+        /// </summary>
+        public override bool ECalibrate(int chID, string arg)
+        {
+            int[] ports = ParsePorts(arg);
+            if (ports == null)
+                return false;
+
+            return SendCommandAndWaitUntilDone($":SENSe{chID}:CORRection:COLLect:ECAL:SOLT{ports.Length} {String.Join(",", ports)}")
+                && IsCorrected(chID);
+        }
+
+        /// <summary>
+        /// OPEN, SHORT and LOAD measure that standard on one port, THRU between two ports in both
+        /// directions; DONE chooses the full calibration over its ports and computes it from the
+        /// standards measured, which turns the correction on.
+        /// </summary>
+        public override bool MecCalibrate(int chID, string str)
+        {
+            string standard = ParseStep(str, out int[] ports);
+            if (ports == null)
+                return false;
+
+            switch (standard)
+            {
+                case "OPEN":
+                case "SHORT":
+                case "LOAD":
+                    return ports.Length == 1 && SendCommandAndWaitUntilDone($":SENSe{chID}:CORRection:COLLect:{standard} {ports[0]}");
+
+                case "THRU":
+                    return ports.Length == 2 && SendCommandAndWaitUntilDone(
+                        $":SENSe{chID}:CORRection:COLLect:THRU {ports[0]},{ports[1]}",
+                        $":SENSe{chID}:CORRection:COLLect:THRU {ports[1]},{ports[0]}");
+
+                case "DONE":
+                    return SendCommandAndWaitUntilDone(
+                        $":SENSe{chID}:CORRection:COLLect:METHod:SOLT{ports.Length} {String.Join(",", ports)}",
+                        $":SENSe{chID}:CORRection:COLLect:SAVE") && IsCorrected(chID);
+
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// A response (thru) calibration between two ports: the thru is measured and the correction
+        /// computed and turned on.
+        /// </summary>
+        public override bool MecRTCalibrate(int chID, string str)
+        {
+            int[] ports = ParsePorts(str);
+            if (ports == null || ports.Length != 2)
+                return false;
+
+            string pair = String.Join(",", ports);
+            return SendCommandAndWaitUntilDone(
+                $":SENSe{chID}:CORRection:COLLect:METHod:THRU {pair}",
+                $":SENSe{chID}:CORRection:COLLect:THRU {pair}",
+                $":SENSe{chID}:CORRection:COLLect:SAVE") && IsCorrected(chID);
+        }
+
         protected string _MarkerSearchModeEnum2String(CAT.VNA.CatVnaMarkerSearchModeEnum mode)
         {
             switch (mode)

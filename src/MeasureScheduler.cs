@@ -743,21 +743,24 @@ namespace CALRAZO
 
         private bool _SelectCalkit(string channel, string calkit)
         {
-            int T_VnaChannelID = 1;
-            return IoC.VNA.SelectCalkit(T_VnaChannelID, calkit);
+            var vconf = _GetUnitChannelConfig(channel);
+            if (vconf == null) return false;
+            return IoC.VNA.SelectCalkit(vconf.VNAChannelID, calkit);
         }
 
         private bool _MecRTCalibrate(string channel, string str)
         {
-            int T_VnaChannelID = 1;
-            bool Ret = IoC.VNA.MecRTCalibrate(T_VnaChannelID, str);
+            var vconf = _GetUnitChannelConfig(channel);
+            if (vconf == null) return false;
+            bool Ret = IoC.VNA.MecRTCalibrate(vconf.VNAChannelID, str);
             return Ret;
         }
 
         private bool _MecCalibrate(string channel, string str)
         {
-            int T_VnaChannelID = 1;
-            bool Ret = IoC.VNA.MecCalibrate(T_VnaChannelID, str);
+            var vconf = _GetUnitChannelConfig(channel);
+            if (vconf == null) return false;
+            bool Ret = IoC.VNA.MecCalibrate(vconf.VNAChannelID, str);
             return Ret;
         }
 

@@ -69,7 +69,7 @@ namespace CALRAZO
         }
         /// <summary>
         /// These base implementations do nothing and report success, or null for the calkit list.
-        /// Derived models override them.
+        /// Each model overrides them in its own command set.
         /// </summary>
         public virtual bool SetVnaState(int chID,CAT.VNA.CatVnaChannel vnaChannel)
         {
@@ -402,6 +402,33 @@ namespace CALRAZO
                 _Disconnect();
                 return null;
             }
+        }
+        /// <summary>
+        /// True when the channel's error correction is on; its query is the same in every dialect.
+        /// </summary>
+        protected bool IsCorrected(int chID)
+        {
+            return ReadBool($":SENSe{chID}:CORRection:STATe?") == true;
+        }
+        /// <summary>
+        /// The analyzer ports listed in text such as "1,2", in that order: null unless there is at
+        /// least one and each is a distinct number from 1 to 4.
+        /// </summary>
+        protected static int[] ParsePorts(string text)
+        {
+            var ports = (text ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(x => int.TryParse(x.Trim(), out int port) && port >= 1 && port <= 4 ? port : 0).ToArray();
+            return ports.Any() && ports.All(x => x > 0) && ports.Distinct().Count() == ports.Length ? ports : null;
+        }
+        /// <summary>
+        /// A mechanical calibration step such as "OPEN 1" or "THRU 1,2": its standard in upper case,
+        /// and its ports as ParsePorts reads them.
+        /// </summary>
+        protected static string ParseStep(string step, out int[] ports)
+        {
+            var parts = (step ?? "").Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+            ports = parts.Length == 2 ? ParsePorts(parts[1]) : null;
+            return parts.Length > 0 ? parts[0].ToUpperInvariant() : "";
         }
         /// <summary>
         /// Closes any existing session first, then opens ConnectString through VISA. A resource

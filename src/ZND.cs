@@ -1,3 +1,4 @@
+using ChahoFW;
 using ChahoFW.Device;
 using Ivi.Visa;
 using String = System.String;
@@ -172,6 +173,167 @@ namespace CALRAZO
             }
             return tr;
         }
+        /// <summary>
+        /// Writes the sweep and, for a segment sweep, its segments, then replaces the channel's
+        /// traces with one per measurement, named Ch&lt;chID&gt;Tr&lt;n&gt; and shown as trace n of window
+        /// chID, with its format, scale and markers. A channel with no measurements is left untouched
+        /// but reported as success, as on the E5071C.
+        /// </summary>
+        public override bool SetVnaState(int chID, CAT.VNA.CatVnaChannel channel)
+        {
+            if (channel.Measurements == null || !channel.Measurements.Any())
+                return true;
+
+            if (!SendCommand(
+                $":SENSe{chID}:FREQuency:STARt {channel.Start}",
+                $":SENSe{chID}:FREQuency:STOP {channel.Stop}",
+                $":SOURce{chID}:POWer {channel.Power}",
+                $":SENSe{chID}:BANDwidth:RESolution {channel.IFBW}",
+                $":SENSe{chID}:SWEep:POINts {channel.Points}"))
+                return false;
+
+            // Segments exist before the sweep turns to them. Each is start, stop, points, power,
+            // segment time (0: automatic), an unused 0 and its IF bandwidth.
+            if (channel.Segments != null && channel.Segments.Any())
+            {
+                if (!SendCommand($":SENSe{chID}:SEGMent:DELete:ALL"))
+                    return false;
+                for (int i = 0; i < channel.Segments.Count; i++)
+                {
+                    var seg = channel.Segments[i];
+                    if (!SendCommand($":SENSe{chID}:SEGMent{i + 1}:INSert {seg.Start},{seg.Stop},{seg.Points},{seg.Power},0,0,{seg.IFBW}"))
+                        return false;
+                }
+            }
+
+            if (!SendCommand($":SENSe{chID}:SWEep:TYPE {channel.SweepType}", $":CALCulate{chID}:PARameter:DELete:CALL"))
+                return false;
+
+            for (int i = 0; i < channel.Measurements.Count; i++)
+            {
+                var m = channel.Measurements[i];
+                var trace = i + 1;
+                var name = $"Ch{chID}Tr{trace}";
+                // Format and markers apply to the selected trace. The reference position is in
+                // percent of the height, ten to each of the E5071C's divisions.
+                if (!SendCommand(
+                    $":CALCulate{chID}:PARameter:SDEFine '{name}','{m.Param}'",
+                    $":DISPlay:WINDow{chID}:STATe ON",
+                    $":DISPlay:WINDow{chID}:TRACe{trace}:FEED '{name}'",
+                    $":CALCulate{chID}:PARameter:SELect '{name}'",
+                    $":CALCulate{chID}:FORMat {m.Format}",
+                    $":DISPlay:WINDow{chID}:TRACe{trace}:Y:SCALe:PDIVision {m.PDIV}",
+                    $":DISPlay:WINDow{chID}:TRACe{trace}:Y:SCALe:RLEVel {m.RLEV}",
+                    $":DISPlay:WINDow{chID}:TRACe{trace}:Y:SCALe:RPOSition {m.RPOS * 10}"))
+                    return false;
+
+                foreach (var mk in m.Markers ?? new List<CAT.VNA.CatVnaMarker>())
+                {
+                    if (!SendCommand($":CALCulate{chID}:MARKer{mk.ID}:STATe {mk.Enable.ToOnOff()}"))
+                        return false;
+                    if (!mk.Enable)
+                        continue;
+                    // A marker either stands at X or follows the trace's maximum or minimum.
+                    var placed = mk.SearchMode == CAT.VNA.CatVnaMarkerSearchModeEnum.Normal
+                        ? SendCommand($":CALCulate{chID}:MARKer{mk.ID}:X {mk.X}")
+                        : SendCommand(
+                            $":CALCulate{chID}:MARKer{mk.ID}:FUNCtion:EXECute {(mk.SearchMode == CAT.VNA.CatVnaMarkerSearchModeEnum.MaxValue ? "MAXimum" : "MINimum")}",
+                            $":CALCulate{chID}:MARKer{mk.ID}:SEARch:TRACking ON");
+                    if (!placed)
+                        return false;
+                }
+            }
+
+            return SendCommand($":INITiate{chID}:CONTinuous ON") && WaitUntilDone();
+        }
+
+        public override string[] UpdateCalkitList()
+        {
+            var kits = ReadString(":SENSe:CORRection:CKIT:CATalog?");
+            return kits?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
+        }
+
+        /// <summary>
+        /// A kit is selected for its connector type, so the connector type whose catalog lists the
+        /// kit is looked up first.
+        /// </summary>
+        public override bool SelectCalkit(int chID, string calkit)
+        {
+            var connectors = ReadString(":SENSe1:CORRection:CONNection:CATalog?");
+            foreach (var connector in connectors?.Split(',') ?? new string[0])
+            {
+                var kits = ReadString($":SENSe:CORRection:CKIT:CATalog? '{connector}'");
+                if (kits == null)
+                    return false;
+                if (kits.Split(',').Contains(calkit))
+                    return SendCommandAndWaitUntilDone($":SENSe{chID}:CORRection:CKIT:SELect '{connector}','{calkit}'");
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// An automatic calibration with the calibration unit's own characterization (''): full
+        /// one-port over one port, TOSM over more.
+        /// </summary>
+        public override bool ECalibrate(int chID, string arg)
+        {
+            var ports = ParsePorts(arg);
+            if (ports == null)
+                return false;
+
+            return SendCommandAndWaitUntilDone($":SENSe{chID}:CORRection:COLLect:AUTO '',{String.Join(",", ports)}") && IsCorrected(chID);
+        }
+
+        /// <summary>
+        /// OPEN, SHORT and LOAD (the ZND's match) acquire that standard on one port, THRU between
+        /// two; DONE defines the calibration over its ports, full one-port or TOSM, and computes it
+        /// from the standards acquired, which turns the correction on.
+        /// </summary>
+        public override bool MecCalibrate(int chID, string str)
+        {
+            var standard = ParseStep(str, out int[] ports);
+            if (ports == null)
+                return false;
+
+            switch (standard)
+            {
+                case "OPEN":
+                case "SHORT":
+                case "LOAD":
+                    return ports.Length == 1 && SendCommandAndWaitUntilDone(
+                        $":SENSe{chID}:CORRection:COLLect:ACQuire:SELected {(standard == "LOAD" ? "MATCh" : standard)},{ports[0]}");
+
+                case "THRU":
+                    return ports.Length == 2 && SendCommandAndWaitUntilDone(
+                        $":SENSe{chID}:CORRection:COLLect:ACQuire:SELected THRough,{ports[0]},{ports[1]}");
+
+                case "DONE":
+                    return SendCommandAndWaitUntilDone(
+                        $":SENSe{chID}:CORRection:COLLect:METHod:DEFine 'Station',{(ports.Length == 1 ? "FOPort" : "TOSM")},{String.Join(",", ports)}",
+                        $":SENSe{chID}:CORRection:COLLect:SAVE:SELected") && IsCorrected(chID);
+
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// A transmission normalization between two ports: the thru is acquired and the correction
+        /// computed and turned on.
+        /// </summary>
+        public override bool MecRTCalibrate(int chID, string str)
+        {
+            var ports = ParsePorts(str);
+            if (ports == null || ports.Length != 2)
+                return false;
+
+            var pair = String.Join(",", ports);
+            return SendCommandAndWaitUntilDone(
+                $":SENSe{chID}:CORRection:COLLect:METHod:DEFine 'Station',FTRans,{pair}",
+                $":SENSe{chID}:CORRection:COLLect:ACQuire:SELected THRough,{pair}",
+                $":SENSe{chID}:CORRection:COLLect:SAVE:SELected") && IsCorrected(chID);
+        }
+
         /// <summary>
         /// The stimulus comes from the first trace listed for the channel, which is selected and
         /// waited on first. Fewer than two catalog items gives null.

@@ -71,7 +71,7 @@ namespace CALRAZO.Tests
             Assert.True(vna.UpdateState(1));
             Assert.Equal(new[] { 1e9, 2e9, 201, 30000, 0 }, new[] { vna.State.Start, vna.State.Stop, vna.State.Points, vna.State.IFBW, vna.State.Power });
             Assert.Equal("S11,S21,S12,S22", string.Join(",", vna.State.Traces.Select(x => x.Param)));
-            Assert.All(vna.State.Traces, x => Assert.Equal((SParameterFormatEnum.LogMag, 10.0, 9), (x.Format, x.Scale.PDiv, x.Markers.Count)));
+            Assert.All(vna.State.Traces, x => Assert.Equal((SParameterFormatEnum.LogMag, 10.0, 5.0, 9), (x.Format, x.Scale.PDiv, x.Scale.RPos, x.Markers.Count)));
             Assert.Equal(201, vna.AxisX.Length);
 
             Assert.True(vna.UpdateData(1));
@@ -122,7 +122,71 @@ namespace CALRAZO.Tests
         }
 
         [Fact]
-        public void SchedulerSetsTheAnalyzerUpFromTheCurrentChannelAndForwardsCalibration()
+        public void ZndWritesLinearAndSegmentSetupsThatItReadsBack()
+        {
+            var vna = _Connect("ZND");
+            var channel = _Channel(2, SParameterEnum.S11, SParameterEnum.S21);
+            channel.Measurements[1].Markers.Add(new CatVnaMarker() { ID = 2, Enable = true, X = 3.5e9 });
+            Assert.True(vna.SetVnaState(2, channel));
+
+            Assert.True(vna.UpdateState(2));
+            Assert.Equal(new[] { 3e9, 4e9, 51, 1000, -5 }, new[] { vna.State.Start, vna.State.Stop, vna.State.Points, vna.State.IFBW, vna.State.Power });
+            Assert.Equal("S11,S21", string.Join(",", vna.State.Traces.Select(x => x.Param)));
+            Assert.All(vna.State.Traces, x => Assert.Equal((4.0, 10.0), (x.Scale.PDiv, x.Scale.RPos)));
+            Assert.Equal(new[] { 0.0, 3.5e9 }, vna.State.Traces.Select(x => x.Markers.Where(k => k.Enable).Sum(k => k.Freq)));
+            Assert.True(vna.UpdateData(2));
+            Assert.All(vna.TraceCollection.Traces, x => Assert.Equal(51, x.Points));
+
+            channel.SweepType = CatVnaSweepType.Segment;
+            channel.Segments = new List<CatVnaSegment>()
+            {
+                new CatVnaSegment() { Start = 1e9, Stop = 1.2e9, Points = 10, IFBW = 1000 },
+                new CatVnaSegment() { Start = 1.5e9, Stop = 2e9, Points = 20, IFBW = 1000 },
+            };
+            Assert.True(vna.SetVnaState(2, channel));
+            Assert.True(vna.UpdateState(2));
+            Assert.Equal(1.5e9, vna.AxisX[10]);
+            Assert.True(vna.UpdateData(2));
+            Assert.All(vna.TraceCollection.Traces, x => Assert.Equal(30, x.Points));
+
+            Assert.True(vna.UpdateState(1));
+            Assert.Equal(4, vna.State.Traces.Count);
+        }
+
+        [Fact]
+        public void SchedulerCalibratesTheAnalyzerChannelOfTheCurrentChannel()
+        {
+            var calculator = Models.Vch(Files.NewFolder());
+            calculator.LoadModel("V1");
+            calculator.LoadChannel("CH3");
+            var vna = _Connect("E5071C");
+
+            Models.WithScheduler(calculator, vna, null, () =>
+            {
+                var scheduler = IoC.MeasureScheduler;
+                Assert.True(scheduler.UpdateCalkitList());
+                Assert.Equal(new[] { "85033E", "85032F", "85052D" }, scheduler.Calkits);
+                Assert.True(scheduler.SelectCalkit("CH3", "85052D"));
+                Assert.False(scheduler.SelectCalkit("CH3", "85050D"));
+                Assert.Equal("3", _Ask(":SENSe2:CORRection:COLLect:CKIT?"));
+
+                Assert.True(scheduler.ECalibrate("CH3", "1,2"));
+                Assert.Equal("SOLT2,1,2", _Ask(":SENSe2:CORRection:TYPE1?"));
+                Assert.True(scheduler.MecRTCalibrate("CH3", "1,2"));
+                Assert.Equal("THRU,1,2", _Ask(":SENSe2:CORRection:TYPE1?"));
+                Assert.All(new[] { "OPEN 1", "SHORT 1", "LOAD 1", "OPEN 2", "SHORT 2", "LOAD 2", "THRU 1,2", "DONE 1,2" }, x => Assert.True(scheduler.MecCalibrate("CH3", x)));
+                Assert.Equal("SOLT2,1,2", _Ask(":SENSe2:CORRection:TYPE1?"));
+
+                Assert.False(scheduler.MecCalibrate("CH3", "ISOLATION 1"));
+                Assert.False(scheduler.ECalibrate("CH3", ""));
+                Assert.False(scheduler.ECalibrate("CH1", "1,2"));
+            });
+
+            Assert.Equal(new[] { "1", "0" }, new[] { _Ask(":SENSe1:CORRection:COLLect:CKIT?"), _Ask(":SENSe1:CORRection:STATe?") });
+        }
+
+        [Fact]
+        public void SchedulerSetsTheAnalyzerUpFromTheCurrentChannel()
         {
             var calculator = Models.Vch(Files.NewFolder());
             calculator.LoadModel("V1");
@@ -134,12 +198,6 @@ namespace CALRAZO.Tests
                 var scheduler = IoC.MeasureScheduler;
                 Assert.True(scheduler.SetVnaState("CH1"));
                 Assert.False(scheduler.SetVnaState("CH2"));
-                Assert.True(scheduler.SelectCalkit("CH1", "85033E"));
-                Assert.False(scheduler.UpdateCalkitList());
-                Assert.True(scheduler.ECalibrate("CH1", ""));
-                Assert.False(scheduler.ECalibrate("CH2", ""));
-                Assert.True(scheduler.MecCalibrate("CH1", ""));
-                Assert.True(scheduler.MecRTCalibrate("CH1", ""));
             });
 
             Assert.True(vna.UpdateState(1));

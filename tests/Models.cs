@@ -17,7 +17,7 @@ namespace CALRAZO.Tests
 
         /// <summary>
         /// VCH model V1: shared segments 1000-1400 MHz (5 points) and 1500-2000 MHz (6 points);
-        /// channels CH1 (1000-2000 MHz, 21 points) and CH2; an S21 limit and statistics range for
+        /// channels CH1 (1000-2000 MHz, 21 points), CH2 and CH3 on analyzer channel 2; an S21 limit and statistics range for
         /// every channel, a marker on CH1 and statistics of its own on CH2.
         /// </summary>
         public static ICalculator Vch(string units)
@@ -25,7 +25,7 @@ namespace CALRAZO.Tests
             Workbook(Path.Combine(units, "V1", "V1vch.xlsx"),
                 ("Segments", new[] { Row("Channel", "Start", "Stop", "Points", "IFBW", "Power", "Decifactor", "Smooth", "Noise"),
                     Row(null, 1000, 1400, 5, 30, 0, 1, 3, -80), Row(null, 1500, 2000, 6, 30, 0, 2, 3, -80) }),
-                ("Channels", new[] { Row("VNA", "Channel", "Start", "Stop", "Points"), Row(1, "CH1", 1000, 2000, 21), Row(1, "CH2", 1000, 2000, 21) }),
+                ("Channels", new[] { Row("VNA", "Channel", "Start", "Stop", "Points"), Row(1, "CH1", 1000, 2000, 21), Row(1, "CH2", 1000, 2000, 21), Row(2, "CH3", 1000, 2000, 21) }),
                 ("Limits", new[] { Row("Channel", "Param", "Type", "StartX", "StopX", "StartY", "StopY"), Row(null, "S21", "UPPER", 1000, 2000, 0, 0) }),
                 ("Markers", new[] { Row("Channel", "Param", "X", "Min", "Max"), Row("CH1", "S21", 1450, -5, -4) }),
                 ("Statistics", new[] { Row("Channel", "Param", "StartX", "StopX"), Row(null, "S21", 1000, 1400), Row("CH2", "S21", 1500, 2000) }));

@@ -2,7 +2,9 @@
 // 127.0.0.1 that answers the SCPI of the station's drivers (E5071C, ITest485, ZND and CatDevice).
 // It keeps per channel the sweep, segments and traces with their scale and markers 1-9, and
 // computes trace data from the channel's frequencies by a band-pass model centred in the sweep.
-// Set commands it does not model are ignored.
+// It holds a few named calibration kits and, per channel, the selected kit, the standards measured
+// and the correction (off, or on with its kind and ports), set and read in each dialect's commands.
+// Set commands it does not model are ignored; a command it cannot handle is logged and unanswered.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -39,6 +41,20 @@ namespace VnaStandIn
         private TcpListener _Listener;
         private bool _BigEndian = true;
 
+        /// <summary>
+        /// The calibration kits, numbered from 1 in this order, with their connector type.
+        /// </summary>
+        private static readonly (string Name, string Connector)[] Kits = { ("85033E", "PC 3.5"), ("85032F", "N 50 Ohm"), ("85052D", "PC 3.5") };
+
+        /// <summary>
+        /// The ZND asks for 64-bit reals by name (FORMat:DATA REAL,64); a connection that does is
+        /// answered in the ZND's units, where the reference position is a percentage, not divisions.
+        /// </summary>
+        private class Connection
+        {
+            public bool Znd;
+        }
+
         private class Channel
         {
             public double Start = 1e9, Stop = 2e9, IFBW = 30000, Power = 0;
@@ -47,6 +63,10 @@ namespace VnaStandIn
             public List<double[]> Segments = new List<double[]>();
             public List<TraceState> Traces = new List<TraceState>();
             public TraceState Selected;
+            public int Kit = 1;
+            public HashSet<string> Measured = new HashSet<string>();
+            public string Method, Correction;
+            public bool CorrectionOn;
 
             public double[] Axis()
             {
@@ -57,7 +77,7 @@ namespace VnaStandIn
 
         private class TraceState
         {
-            public string Param = "S11", Format = "LogMag";
+            public string Name, Param = "S11", Format = "LogMag";
             public double PDiv = 10, RLev = 0, RPos = 5;
             public bool[] MarkerOn = new bool[9];
             public double[] MarkerX = new double[9];
@@ -108,6 +128,7 @@ namespace VnaStandIn
             {
                 var stream = client.GetStream();
                 var reader = new StreamReader(stream, Encoding.ASCII);
+                var connection = new Connection();
                 try
                 {
                     for (var line = reader.ReadLine(); line != null; line = reader.ReadLine())
@@ -119,7 +140,7 @@ namespace VnaStandIn
                             {
                                 try
                                 {
-                                    reply = _Handle(command);
+                                    reply = _Handle(command, connection);
                                 }
                                 catch (Exception e)
                                 {
@@ -161,23 +182,77 @@ namespace VnaStandIn
         }
 
         /// <summary>
-        /// ZND numbers and names traces across channels: Trc1, Trc2, ... in channel order.
+        /// ZND numbers traces across channels in channel order; a trace it did not define is named
+        /// Trc and its number.
         /// </summary>
-        private List<(int Channel, TraceState Trace, int Number)> _Numbered()
+        private List<(int Channel, TraceState Trace, int Number, string Name)> _Numbered()
         {
             int number = 0;
-            return _Channels.SelectMany(c => c.Value.Traces.Select(t => (c.Key, t, ++number))).ToList();
+            return _Channels.SelectMany(c => c.Value.Traces.Select(t => (c.Key, t, ++number, t.Name ?? "Trc" + number))).ToList();
         }
 
-        private (int Channel, TraceState Trace, int Number) _Named(string name)
+        private (int Channel, TraceState Trace, int Number, string Name) _Named(string name)
         {
-            return _Numbered().First(x => "TRC" + x.Number == name.Trim('\'', '"', ' ').ToUpperInvariant());
+            return _Numbered().First(x => x.Name.ToUpperInvariant() == _Unquote(name).ToUpperInvariant());
+        }
+
+        private static string _Unquote(string text)
+        {
+            return text.Trim().Trim('\'', '"');
+        }
+
+        /// <summary>
+        /// A standard measured, named as the E5071C names it, with its ports in ascending order:
+        /// OPEN1, THRU1,2.
+        /// </summary>
+        private static string _Standard(string kind, IEnumerable<string> ports)
+        {
+            kind = kind.ToUpperInvariant() == "MATCH" ? "LOAD" : kind.ToUpperInvariant() == "THROUGH" ? "THRU" : kind.ToUpperInvariant();
+            return kind + string.Join(",", ports.Select(x => int.Parse(x, Inv)).OrderBy(x => x));
+        }
+
+        /// <summary>
+        /// A calibration kind and its ports as the E5071C reports them: SOLT2,1,2 (full n-port) or
+        /// THRU,1,2 (response thru).
+        /// </summary>
+        private static string _Calibration(string kind, IEnumerable<string> ports)
+        {
+            var list = ports.Select(x => int.Parse(x, Inv)).Distinct().OrderBy(x => x).ToList();
+            if (list.Count == 0 || list.Any(x => x < 1 || x > 4) || (kind == "THRU" ? list.Count != 2 : kind != "SOLT" + list.Count))
+            {
+                throw new ArgumentException($"{kind} does not take ports {string.Join(",", ports)}");
+            }
+            return kind + "," + string.Join(",", list);
+        }
+
+        /// <summary>
+        /// Computes the calibration chosen from the standards measured and turns it on; one that
+        /// lacks a standard is refused.
+        /// </summary>
+        private static void _Save(Channel channel)
+        {
+            var ports = channel.Method?.Split(',').Skip(1).ToList() ?? throw new InvalidOperationException("no calibration chosen");
+            var pairs = ports.SelectMany((a, i) => ports.Skip(i + 1).Select(b => _Standard("THRU", new[] { a, b })));
+            var needed = channel.Method.StartsWith("THRU") ? pairs : ports.SelectMany(p => new[] { "OPEN", "SHORT", "LOAD" }.Select(x => _Standard(x, new[] { p }))).Concat(pairs);
+            var missing = needed.Where(x => !channel.Measured.Contains(x)).ToList();
+            if (missing.Any())
+            {
+                throw new InvalidOperationException("standards not measured: " + string.Join(" ", missing));
+            }
+            _Correct(channel, channel.Method);
+        }
+
+        private static void _Correct(Channel channel, string calibration)
+        {
+            channel.Correction = calibration;
+            channel.CorrectionOn = true;
+            channel.Measured.Clear();
         }
 
         /// <summary>
         /// Handles one command; a query gives its reply line or block, a set command null.
         /// </summary>
-        private byte[] _Handle(string command)
+        private byte[] _Handle(string command, Connection connection)
         {
             var space = command.IndexOf(' ');
             var header = (space < 0 ? command : command.Substring(0, space)).TrimStart(':').ToUpperInvariant();
@@ -192,6 +267,11 @@ namespace VnaStandIn
             if (header == "FORMAT:BORDER")
             {
                 _BigEndian = arg.ToUpperInvariant().StartsWith("NORM");
+                return null;
+            }
+            if (header == "FORMAT:DATA")
+            {
+                connection.Znd = arg.Replace(" ", "").ToUpperInvariant() == "REAL,64";
                 return null;
             }
             if ((m = Regex.Match(header, @"^(SENSE|SOURCE)(\d*):(FREQUENCY:START|FREQUENCY:STOP|SWEEP:POINTS|BANDWIDTH:RESOLUTION|POWER|SWEEP:TYPE|SEGMENT:DATA)\??$")).Success)
@@ -222,7 +302,7 @@ namespace VnaStandIn
             }
             if ((m = Regex.Match(header, @"^DISPLAY:WINDOW(\d*):TRACE(\d+):Y:SCALE:(PDIVISION|RLEVEL|RPOSITION)\??$")).Success)
             {
-                return _Scale(_GetTrace(_GetChannel(_Id(m.Groups[1])), _Id(m.Groups[2])), m.Groups[3].Value, query, arg);
+                return _Scale(_GetTrace(_GetChannel(_Id(m.Groups[1])), _Id(m.Groups[2])), m.Groups[3].Value, query, arg, connection.Znd);
             }
             if ((m = Regex.Match(header, @"^CALCULATE(\d*):TRACE(\d+):MARKER(\d):(STATE|X)\??$")).Success)
             {
@@ -244,16 +324,93 @@ namespace VnaStandIn
                 return _Block(_Data(channel, _GetTrace(channel, _Id(m.Groups[2]))));
             }
 
+            // Calibration, E5071C: kits by number, standards measured, the type chosen, then saved;
+            // or an ECal. Its correction type reads as SOLT2,1,2 or THRU,1,2, and NONE when off.
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:COLLECT:CKIT\??$")).Success)
+            {
+                var channel = _GetChannel(_Id(m.Groups[1]));
+                int kit = query ? channel.Kit : int.Parse(arg, Inv);
+                return query ? _Line(kit.ToString(Inv)) : _Set(() => channel.Kit = kit >= 1 && kit <= Kits.Length ? kit : throw new ArgumentException($"no kit {kit}"));
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:COLLECT:CKIT:LABEL\?$")).Success)
+            {
+                return _Line($"\"{Kits[_GetChannel(_Id(m.Groups[1])).Kit - 1].Name}\"");
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:COLLECT(:ACQUIRE)?:(OPEN|SHORT|LOAD|THRU)$")).Success)
+            {
+                return _Set(() => _GetChannel(_Id(m.Groups[1])).Measured.Add(_Standard(m.Groups[3].Value, arg.Split(','))));
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:COLLECT:METHOD:(SOLT\d|THRU)$")).Success)
+            {
+                return _Set(() => _GetChannel(_Id(m.Groups[1])).Method = _Calibration(m.Groups[2].Value, arg.Split(',')));
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:COLLECT:ECAL:(SOLT\d|THRU)$")).Success)
+            {
+                return _Set(() => _Correct(_GetChannel(_Id(m.Groups[1])), _Calibration(m.Groups[2].Value, arg.Split(','))));
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:COLLECT:SAVE(:SELECTED)?$")).Success)
+            {
+                return _Set(() => _Save(_GetChannel(_Id(m.Groups[1]))));
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION(:STATE)?\??$")).Success)
+            {
+                var channel = _GetChannel(_Id(m.Groups[1]));
+                return query ? _Line(channel.Correction != null && channel.CorrectionOn ? "1" : "0") : _Set(() => channel.CorrectionOn = arg.ToUpperInvariant() == "ON" || arg == "1");
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:TYPE\d*\?$")).Success)
+            {
+                var channel = _GetChannel(_Id(m.Groups[1]));
+                return _Line(channel.Correction != null && channel.CorrectionOn ? channel.Correction : "NONE");
+            }
+
+            // Calibration, ZND: kits by connector type and name, standards acquired, the method
+            // defined, then saved; or an automatic calibration over the ports given.
+            if (Regex.IsMatch(header, @"^SENSE\d*:CORRECTION:CONNECTION:CATALOG\?$"))
+            {
+                return _Line("'" + string.Join(",", Kits.Select(x => x.Connector).Distinct()) + "'");
+            }
+            if ((m = Regex.Match(header, @"^SENSE\d*:CORRECTION:CKIT:CATALOG\?$")).Success)
+            {
+                return _Line("'" + string.Join(",", Kits.Where(x => arg == "" || x.Connector == _Unquote(arg)).Select(x => x.Name)) + "'");
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:CKIT:SELECT\??$")).Success)
+            {
+                var channel = _GetChannel(_Id(m.Groups[1]));
+                var items = arg.Split(',').Select(_Unquote).ToArray();
+                if (query)
+                {
+                    return _Line(Kits[channel.Kit - 1].Connector == items[0] ? $"'{Kits[channel.Kit - 1].Name}'" : "''");
+                }
+                int kit = Array.IndexOf(Kits, (items[1], items[0])) + 1;
+                return _Set(() => channel.Kit = kit > 0 ? kit : throw new ArgumentException($"no kit {arg}"));
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:COLLECT:ACQUIRE:SELECTED$")).Success)
+            {
+                var items = arg.Split(',').Select(x => x.Trim()).ToArray();
+                return _Set(() => _GetChannel(_Id(m.Groups[1])).Measured.Add(_Standard(items[0], items.Skip(1))));
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:COLLECT:METHOD:DEFINE$")).Success)
+            {
+                var items = arg.Split(',').Select(x => x.Trim().ToUpperInvariant()).ToArray();
+                var kind = items[1].StartsWith("FTRA") ? "THRU" : items[1].StartsWith("FOP") ? "SOLT1" : items[1] == "TOSM" ? "SOLT" + (items.Length - 2) : items[1];
+                return _Set(() => _GetChannel(_Id(m.Groups[1])).Method = _Calibration(kind, items.Skip(2)));
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):CORRECTION:COLLECT:AUTO$")).Success)
+            {
+                var ports = arg.Split(',').Skip(1).ToArray();
+                return _Set(() => _Correct(_GetChannel(_Id(m.Groups[1])), _Calibration("SOLT" + ports.Length, ports)));
+            }
+
             // The ZND dialect: traces named and selected, catalogs of number and name.
             if ((m = Regex.Match(header, @"^CONFIGURE:CHANNEL(\d*):TRACE:CATALOG\?$")).Success)
             {
                 int id = _Id(m.Groups[1]);
-                return _Line("'" + string.Join(",", _Numbered().Where(x => x.Channel == id).Select(x => $"{x.Number},Trc{x.Number}")) + "'");
+                return _Line("'" + string.Join(",", _Numbered().Where(x => x.Channel == id).Select(x => $"{x.Number},{x.Name}")) + "'");
             }
             if ((m = Regex.Match(header, @"^CONFIGURE:TRACE(\d+):NAME\?$")).Success)
             {
                 int number = _Id(m.Groups[1]);
-                return _Numbered().Any(x => x.Number == number) ? _Line($"'Trc{number}'") : _Line("''");
+                return _Line($"'{_Numbered().FirstOrDefault(x => x.Number == number).Name}'");
             }
             if (header == "CONFIGURE:TRACE:WINDOW?")
             {
@@ -263,7 +420,7 @@ namespace VnaStandIn
             {
                 int id = _Id(m.Groups[1]);
                 _GetChannel(id);
-                return _Line("'" + string.Join(",", _Numbered().Where(x => x.Channel == id).Select((x, i) => $"{i + 1},Trc{x.Number}")) + "'");
+                return _Line("'" + string.Join(",", _Numbered().Where(x => x.Channel == id).Select((x, i) => $"{i + 1},{x.Name}")) + "'");
             }
             if ((m = Regex.Match(header, @"^CALCULATE(\d*):PARAMETER:SELECT$")).Success)
             {
@@ -274,9 +431,32 @@ namespace VnaStandIn
             {
                 return _Line($"'{_Named(arg).Trace.Param}'");
             }
-            if ((m = Regex.Match(header, @"^CALCULATE(\d*):FORMAT\?$")).Success)
+            if ((m = Regex.Match(header, @"^CALCULATE(\d*):FORMAT\??$")).Success)
             {
-                return _Line(_GetChannel(_Id(m.Groups[1])).Selected?.Format ?? "");
+                var channel = _GetChannel(_Id(m.Groups[1]));
+                return query ? _Line(channel.Selected?.Format ?? "") : _Set(() => channel.Selected.Format = arg);
+            }
+            if ((m = Regex.Match(header, @"^CALCULATE(\d*):PARAMETER:SDEFINE$")).Success)
+            {
+                var items = arg.Split(',').Select(_Unquote).ToArray();
+                return _Set(() => _GetChannel(_Id(m.Groups[1])).Traces.Add(new TraceState() { Name = items[0], Param = items[1].ToUpperInvariant() }));
+            }
+            if ((m = Regex.Match(header, @"^CALCULATE(\d*):PARAMETER:DELETE:CALL$")).Success)
+            {
+                var channel = _GetChannel(_Id(m.Groups[1]));
+                channel.Traces.Clear();
+                channel.Selected = null;
+                return null;
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):SEGMENT:DELETE:ALL$")).Success)
+            {
+                return _Set(() => _GetChannel(_Id(m.Groups[1])).Segments.Clear());
+            }
+            if ((m = Regex.Match(header, @"^SENSE(\d*):SEGMENT(\d+):INSERT$")).Success)
+            {
+                // Start, stop, points, power, time, (unused), bandwidth.
+                var values = arg.Split(',').Select(x => double.Parse(x, Inv)).ToArray();
+                return _Set(() => _GetChannel(_Id(m.Groups[1])).Segments.Insert(_Id(m.Groups[2]) - 1, values.Take(3).ToArray()));
             }
             if ((m = Regex.Match(header, @"^CALCULATE(\d*):MARKER(\d):(STATE|X)\??$")).Success)
             {
@@ -333,18 +513,22 @@ namespace VnaStandIn
             return null;
         }
 
-        private byte[] _Scale(TraceState trace, string what, bool query, string arg)
+        /// <summary>
+        /// The reference position is kept in divisions; the ZND gives it in percent, ten to a division.
+        /// </summary>
+        private byte[] _Scale(TraceState trace, string what, bool query, string arg, bool znd)
         {
+            double unit = znd && what == "RPOSITION" ? 10 : 1;
             if (query)
             {
-                return _Line((what == "PDIVISION" ? trace.PDiv : what == "RLEVEL" ? trace.RLev : trace.RPos).ToString("R", Inv));
+                return _Line((what == "PDIVISION" ? trace.PDiv : what == "RLEVEL" ? trace.RLev : trace.RPos * unit).ToString("R", Inv));
             }
             double number = double.Parse(arg, Inv);
             switch (what)
             {
                 case "PDIVISION": trace.PDiv = number; break;
                 case "RLEVEL": trace.RLev = number; break;
-                default: trace.RPos = number; break;
+                default: trace.RPos = number / unit; break;
             }
             return null;
         }
