@@ -58,6 +58,19 @@ namespace CALRAZO.Tests
             };
         }
 
+        /// <summary>
+        /// Turns the channel to a segment sweep of 1-1.2 GHz (10 points) and 1.5-2 GHz (20 points).
+        /// </summary>
+        private static void _Segment(CatVnaChannel channel)
+        {
+            channel.SweepType = CatVnaSweepType.Segment;
+            channel.Segments = new List<CatVnaSegment>()
+            {
+                new CatVnaSegment() { Start = 1e9, Stop = 1.2e9, Points = 10, IFBW = 1000 },
+                new CatVnaSegment() { Start = 1.5e9, Stop = 2e9, Points = 20, IFBW = 1000 },
+            };
+        }
+
         [Theory]
         [InlineData("E5071C", typeof(E5071C))]
         [InlineData("ZND", typeof(ZND))]
@@ -106,12 +119,7 @@ namespace CALRAZO.Tests
         {
             var vna = _Connect("E5071C");
             var channel = _Channel(1, SParameterEnum.S21);
-            channel.SweepType = CatVnaSweepType.Segment;
-            channel.Segments = new List<CatVnaSegment>()
-            {
-                new CatVnaSegment() { Start = 1e9, Stop = 1.2e9, Points = 10, IFBW = 1000 },
-                new CatVnaSegment() { Start = 1.5e9, Stop = 2e9, Points = 20, IFBW = 1000 },
-            };
+            _Segment(channel);
             Assert.True(vna.SetVnaState(1, channel));
 
             Assert.True(vna.UpdateState(1));
@@ -137,12 +145,7 @@ namespace CALRAZO.Tests
             Assert.True(vna.UpdateData(2));
             Assert.All(vna.TraceCollection.Traces, x => Assert.Equal(51, x.Points));
 
-            channel.SweepType = CatVnaSweepType.Segment;
-            channel.Segments = new List<CatVnaSegment>()
-            {
-                new CatVnaSegment() { Start = 1e9, Stop = 1.2e9, Points = 10, IFBW = 1000 },
-                new CatVnaSegment() { Start = 1.5e9, Stop = 2e9, Points = 20, IFBW = 1000 },
-            };
+            _Segment(channel);
             Assert.True(vna.SetVnaState(2, channel));
             Assert.True(vna.UpdateState(2));
             Assert.Equal(1.5e9, vna.AxisX[10]);

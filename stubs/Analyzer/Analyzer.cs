@@ -369,7 +369,7 @@ namespace VnaStandIn
             {
                 return _Line("'" + string.Join(",", Kits.Select(x => x.Connector).Distinct()) + "'");
             }
-            if ((m = Regex.Match(header, @"^SENSE\d*:CORRECTION:CKIT:CATALOG\?$")).Success)
+            if (Regex.IsMatch(header, @"^SENSE\d*:CORRECTION:CKIT:CATALOG\?$"))
             {
                 return _Line("'" + string.Join(",", Kits.Where(x => arg == "" || x.Connector == _Unquote(arg)).Select(x => x.Name)) + "'");
             }
