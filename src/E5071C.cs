@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using ChahoFW.Device;
+using static System.FormattableString;
 
 namespace CALRAZO
 {
@@ -246,10 +247,10 @@ namespace CALRAZO
                 return false;
 
             if(SendCommand(
-                $":SENSe{chID}:FREQuency:STARt {channel.Start}",
-                $":SENSe{chID}:FREQuency:STOP {channel.Stop}",
-                $":SOURce{chID}:POWer {channel.Power}",
-                $":SENSe{chID}:BANDwidth:RESolution {channel.IFBW}",
+                Invariant($":SENSe{chID}:FREQuency:STARt {channel.Start}"),
+                Invariant($":SENSe{chID}:FREQuency:STOP {channel.Stop}"),
+                Invariant($":SOURce{chID}:POWer {channel.Power}"),
+                Invariant($":SENSe{chID}:BANDwidth:RESolution {channel.IFBW}"),
                 $":SENSe{chID}:SWEep:POINts {channel.Points}",
                 $":SENSe{chID}:SWEep:TYPE {channel.SweepType}") == false)
                 return false;
@@ -261,9 +262,9 @@ namespace CALRAZO
                 if (SendCommand(
                     $":CALCulate{chID}:PARameter{measID}:DEFine {m.Param.ToString()}",
                     $":CALCulate{chID}:TRACe{measID}:FORMat {m.Format.ToString()}",
-                    $":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:PDIVision {m.PDIV}",
-                    $":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:RLEVel {m.RLEV}",
-                    $":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:RPOSition {m.RPOS}",
+                    Invariant($":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:PDIVision {m.PDIV}"),
+                    Invariant($":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:RLEVel {m.RLEV}"),
+                    Invariant($":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:RPOSition {m.RPOS}"),
                     $":CALCulate{chID}:TRACe{measID}:FUNCtion:DOMain:COUPle OFF",
                     $":CALCulate{chID}:TRACe{measID}:MARKer:COUPle OFF",
                     $":CALCulate{chID}:TRACe{measID}:MARKer:FUNCtion:DOMain:COUPle OFF") == false)
@@ -277,8 +278,8 @@ namespace CALRAZO
                 if(m.MarkerSearchRange == true)
                 {
                     if (SendCommand(
-                        $":CALCulate{chID}:TRACe{measID}:MARKer:FUNCtion:DOMain:STARt {m.MarkerSearchStart}",
-                        $":CALCulate{chID}:TRACe{measID}:MARKer:FUNCtion:DOMain:STOP {m.MarkerSearchStop}") == false)
+                        Invariant($":CALCulate{chID}:TRACe{measID}:MARKer:FUNCtion:DOMain:STARt {m.MarkerSearchStart}"),
+                        Invariant($":CALCulate{chID}:TRACe{measID}:MARKer:FUNCtion:DOMain:STOP {m.MarkerSearchStop}")) == false)
                         return false;
                 }
 
@@ -294,10 +295,10 @@ namespace CALRAZO
                     foreach (var l in m.Limits)
                     {
                         sb.Append($"{(int)l.Mode},");
-                        sb.Append($"{l.StartX},");
-                        sb.Append($"{l.StopX},");
-                        sb.Append($"{l.StartY},");
-                        sb.Append($"{l.StopY},");
+                        sb.Append(Invariant($"{l.StartX},"));
+                        sb.Append(Invariant($"{l.StopX},"));
+                        sb.Append(Invariant($"{l.StartY},"));
+                        sb.Append(Invariant($"{l.StopY},"));
                     }
                     // Removes the trailing comma left after the last value.
                     sb.Remove(sb.Length - 1, 1);
@@ -323,7 +324,7 @@ namespace CALRAZO
                             if (mk.SearchMode == CAT.VNA.CatVnaMarkerSearchModeEnum.Normal)
                             {
                                 if (SendCommand(
-                                    $":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:X {mk.X}",
+                                    Invariant($":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:X {mk.X}"),
                                     $":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:TRACking OFF") == false)
                                     return false;
                             }
@@ -347,16 +348,16 @@ namespace CALRAZO
                                     {
                                         if (SendCommand(
                                             $":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:DOMain:MULTiple:RANGe {msr.MultipleRangeID}",
-                                            $":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:DOMain:MULTiple:STARt {msr.MultipleRangeID},{msr.MultipleRangeStart}",
-                                            $":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:DOMain:MULTiple:STOP {msr.MultipleRangeID},{msr.MultipleRangeStop}") == false)
+                                            Invariant($":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:DOMain:MULTiple:STARt {msr.MultipleRangeID},{msr.MultipleRangeStart}"),
+                                            Invariant($":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:DOMain:MULTiple:STOP {msr.MultipleRangeID},{msr.MultipleRangeStop}")) == false)
                                             return false;
                                     }
                                     else
                                     {
                                         if (SendCommand(
                                             $":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:DOMain:MULTiple:RANGe {mk.MultipleRangeID}",
-                                            $":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:DOMain:MULTiple:STARt {mk.MultipleRangeID},{mk.MultipleRangeStart}",
-                                            $":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:DOMain:MULTiple:STOP {mk.MultipleRangeID},{mk.MultipleRangeStop}") == false)
+                                            Invariant($":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:DOMain:MULTiple:STARt {mk.MultipleRangeID},{mk.MultipleRangeStart}"),
+                                            Invariant($":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:FUNCtion:DOMain:MULTiple:STOP {mk.MultipleRangeID},{mk.MultipleRangeStop}")) == false)
                                             return false;
                                     }
 
@@ -364,7 +365,7 @@ namespace CALRAZO
                             }
 
                             if (SendCommand(
-                                $":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:BWIDth:THReshold {mk.BandwithThreshold}") == false)
+                                Invariant($":CALCulate{chID}:TRACe{measID}:MARKer{markerID}:BWIDth:THReshold {mk.BandwithThreshold}")) == false)
                                 return false;
                         }
                     }
@@ -398,7 +399,7 @@ namespace CALRAZO
                 for(int i=0; i< channel.Segments.Count; i++)
                 {
                     CAT.VNA.CatVnaSegment seg = channel.Segments[i];
-                    sb.Append($",{seg.Start},{seg.Stop},{seg.Points},{seg.IFBW},{seg.Power}");
+                    sb.Append(Invariant($",{seg.Start},{seg.Stop},{seg.Points},{seg.IFBW},{seg.Power}"));
                 }
                 sb.Append(";:FORMat:DATA REAL");
                 if (SendCommand(sb.ToString()) == false)

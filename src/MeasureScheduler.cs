@@ -772,6 +772,7 @@ namespace CALRAZO
             var vconf = _GetUnitChannelConfig(channel);
             if (vconf == null) return false;
 
+            SetVnaInProcess = true;
             if (IoC.VNA.ECalibrate(vconf.VNAChannelID, arg))
             {
                 SetVnaInProcess = false;

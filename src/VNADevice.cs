@@ -268,9 +268,9 @@ namespace CALRAZO
             }
         }
         /// <summary>
-        /// Parsing uses the current culture. A null or unparsable reply throws inside the try, so
-        /// the session is closed and null is returned. ReadInt, ReadLong and ReadIntBlock behave
-        /// the same way.
+        /// The instrument's numbers are parsed in the invariant culture. A null or unparsable reply
+        /// throws inside the try, so the session is closed and null is returned. ReadInt, ReadLong
+        /// and ReadIntBlock behave the same way.
         /// </summary>
         protected double? ReadDouble(params string[] commands)
         {
@@ -278,7 +278,7 @@ namespace CALRAZO
             var result = ReadString(commands);
             try
             {
-                var value = double.Parse(result);
+                var value = double.Parse(result, System.Globalization.CultureInfo.InvariantCulture);
                 return value;
             }
             catch (System.Exception)
@@ -432,7 +432,7 @@ namespace CALRAZO
         }
         /// <summary>
         /// Closes any existing session first, then opens ConnectString through VISA. A resource
-        /// that is not message based leaves Session null and returns false.
+        /// that is not message based is closed again, leaves Session null and returns false.
         /// </summary>
         protected virtual bool _Connect()
         {
@@ -446,6 +446,7 @@ namespace CALRAZO
                     ChahoFW.Logger.Debug("Connect");
                 if (Session==null)
                 {
+                    (oo as IDisposable)?.Dispose();
                     if (DoLogger)
                         ChahoFW.Logger.Error("Connect Failed");
                     IsConnected = false;
@@ -483,6 +484,8 @@ namespace CALRAZO
                 }
                 catch (System.Exception)
                 {
+                    // An instrument that is gone fails Clear; its session is still released.
+                    Session.Dispose();
                     return;
                 }
                 finally

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Interop;
+using static System.FormattableString;
 
 namespace CALRAZO
 {
@@ -185,10 +186,10 @@ namespace CALRAZO
                 return true;
 
             if (!SendCommand(
-                $":SENSe{chID}:FREQuency:STARt {channel.Start}",
-                $":SENSe{chID}:FREQuency:STOP {channel.Stop}",
-                $":SOURce{chID}:POWer {channel.Power}",
-                $":SENSe{chID}:BANDwidth:RESolution {channel.IFBW}",
+                Invariant($":SENSe{chID}:FREQuency:STARt {channel.Start}"),
+                Invariant($":SENSe{chID}:FREQuency:STOP {channel.Stop}"),
+                Invariant($":SOURce{chID}:POWer {channel.Power}"),
+                Invariant($":SENSe{chID}:BANDwidth:RESolution {channel.IFBW}"),
                 $":SENSe{chID}:SWEep:POINts {channel.Points}"))
                 return false;
 
@@ -201,7 +202,7 @@ namespace CALRAZO
                 for (int i = 0; i < channel.Segments.Count; i++)
                 {
                     var seg = channel.Segments[i];
-                    if (!SendCommand($":SENSe{chID}:SEGMent{i + 1}:INSert {seg.Start},{seg.Stop},{seg.Points},{seg.Power},0,0,{seg.IFBW}"))
+                    if (!SendCommand(Invariant($":SENSe{chID}:SEGMent{i + 1}:INSert {seg.Start},{seg.Stop},{seg.Points},{seg.Power},0,0,{seg.IFBW}")))
                         return false;
                 }
             }
@@ -222,9 +223,9 @@ namespace CALRAZO
                     $":DISPlay:WINDow{chID}:TRACe{trace}:FEED '{name}'",
                     $":CALCulate{chID}:PARameter:SELect '{name}'",
                     $":CALCulate{chID}:FORMat {m.Format}",
-                    $":DISPlay:WINDow{chID}:TRACe{trace}:Y:SCALe:PDIVision {m.PDIV}",
-                    $":DISPlay:WINDow{chID}:TRACe{trace}:Y:SCALe:RLEVel {m.RLEV}",
-                    $":DISPlay:WINDow{chID}:TRACe{trace}:Y:SCALe:RPOSition {m.RPOS * 10}"))
+                    Invariant($":DISPlay:WINDow{chID}:TRACe{trace}:Y:SCALe:PDIVision {m.PDIV}"),
+                    Invariant($":DISPlay:WINDow{chID}:TRACe{trace}:Y:SCALe:RLEVel {m.RLEV}"),
+                    Invariant($":DISPlay:WINDow{chID}:TRACe{trace}:Y:SCALe:RPOSition {m.RPOS * 10}")))
                     return false;
 
                 foreach (var mk in m.Markers ?? new List<CAT.VNA.CatVnaMarker>())
@@ -235,7 +236,7 @@ namespace CALRAZO
                         continue;
                     // A marker either stands at X or follows the trace's maximum or minimum.
                     var placed = mk.SearchMode == CAT.VNA.CatVnaMarkerSearchModeEnum.Normal
-                        ? SendCommand($":CALCulate{chID}:MARKer{mk.ID}:X {mk.X}")
+                        ? SendCommand(Invariant($":CALCulate{chID}:MARKer{mk.ID}:X {mk.X}"))
                         : SendCommand(
                             $":CALCulate{chID}:MARKer{mk.ID}:FUNCtion:EXECute {(mk.SearchMode == CAT.VNA.CatVnaMarkerSearchModeEnum.MaxValue ? "MAXimum" : "MINimum")}",
                             $":CALCulate{chID}:MARKer{mk.ID}:SEARch:TRACking ON");

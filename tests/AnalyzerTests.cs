@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using CAT.VNA;
 using ChahoFW;
 using VnaStandIn;
@@ -102,10 +104,21 @@ namespace CALRAZO.Tests
         public void E5071CWritesAChannelSetupThatIsReadBackOnThatChannel()
         {
             var vna = _Connect("E5071C");
-            Assert.True(vna.SetVnaState(2, _Channel(2, SParameterEnum.S11, SParameterEnum.S21, SParameterEnum.S12, SParameterEnum.S22)));
-
-            Assert.True(vna.UpdateState(2));
-            Assert.Equal(new[] { 3e9, 4e9, 51, 1000, -5 }, new[] { vna.State.Start, vna.State.Stop, vna.State.Points, vna.State.IFBW, vna.State.Power });
+            var channel = _Channel(2, SParameterEnum.S11, SParameterEnum.S21, SParameterEnum.S12, SParameterEnum.S22);
+            channel.Power = -2.5;
+            // A station whose culture writes decimal commas still exchanges the analyzer's numbers.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(vna.SetVnaState(2, channel));
+                Assert.True(vna.UpdateState(2));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal(new[] { 3e9, 4e9, 51, 1000, -2.5 }, new[] { vna.State.Start, vna.State.Stop, vna.State.Points, vna.State.IFBW, vna.State.Power });
             Assert.Equal(4, vna.State.Traces[1].Scale.PDiv);
             Assert.True(vna.UpdateData(2));
             Assert.All(vna.TraceCollection.Traces, x => Assert.Equal(51, x.Points));
