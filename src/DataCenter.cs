@@ -270,6 +270,12 @@ namespace CALRAZO
             this.InProcess = true;
             try
             {
+                // A client whose connection ended is dropped, and its own worker stopped, here.
+                foreach (var client in this.Clients.Where(x => !x.IsConnected).ToArray())
+                {
+                    this._RemoveClient(client);
+                }
+
                 if (!this._Accept())
                 {
                     this._Disconnect();
@@ -342,6 +348,10 @@ namespace CALRAZO
 
         protected void _ClearClient()
         {
+            foreach (var client in this.Clients)
+            {
+                client.Term();
+            }
             this.Clients.Clear();
             this.ClientCount = this.Clients.Count;
         }
@@ -546,7 +556,7 @@ namespace CALRAZO
 
                         var count = messages.Length;
 
-                        if (str[str.Length - 1] != '\n')
+                        if (str[str.Length - 1] != '\n' && str[str.Length - 1] != ';')
                         {
                             this.Cache = messages.Last();
                             count--;
@@ -557,6 +567,10 @@ namespace CALRAZO
                             this.MessageQueue.Enqueue(messages[i]);
                         }
                     }
+                }
+                else if (this.Client.Client.Poll(0, SelectMode.SelectRead))
+                {
+                    return false; // 对方已关闭连接
                 }
 
                 return true;
@@ -572,7 +586,7 @@ namespace CALRAZO
             while (this.MessageQueue.Any())
             {
                 var message = this.MessageQueue.Dequeue();
-                return this._HandleMessage(message);
+                this._HandleMessage(message);
             }
 
             return true;
@@ -678,10 +692,11 @@ namespace CALRAZO
         {
             for (int i = 0; i < 3; ++i)
             {
-                if (IoC.MeasureScheduler.TriggerMode == TriggerMode.Single)
+                if (IoC.MeasureScheduler.TriggerMode == TriggerMode.Single && !IoC.MeasureScheduler.Trigger())
                 {
-                    IoC.MeasureScheduler.Trigger();
+                    continue;
                 }
+                break;
             }
 
             try

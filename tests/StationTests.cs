@@ -156,6 +156,25 @@ namespace CALRAZO.Tests
             var score = _Ask("SCORE:FQ,CP").Split(',');
             Assert.Equal(new[] { "CP1,-2", "FQ1,1.5" }, Enumerable.Range(0, score.Length / 2).Select(i => score[2 * i] + "," + score[2 * i + 1]).OrderBy(x => x));
             Assert.Equal("PASSED", _Ask("RESULT?"));
+
+            var tcp = (ITcpDataCenter)IoC.DataCenter;
+            using (var client = new TcpClient("127.0.0.1", 8888) { ReceiveTimeout = 5000 })
+            {
+                var reader = new StreamReader(client.GetStream());
+                foreach (var part in new[] { "FQ1?;", "CP1?\n" })
+                {
+                    client.GetStream().Write(Encoding.ASCII.GetBytes(part), 0, part.Length);
+                    Thread.Sleep(300);
+                }
+                Assert.Equal(new[] { "1.5", "-2" }, new[] { reader.ReadLine(), reader.ReadLine() });
+                Assert.True(tcp.ClientCount > 0);
+            }
+            var until = DateTime.Now.AddSeconds(5);
+            while (tcp.ClientCount > 0 && DateTime.Now < until)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(0, tcp.ClientCount);
         }
 
         [Fact]
