@@ -567,8 +567,9 @@ namespace CALRAZO
                 // block and the mode is left as it was.
                 return false;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.Error("[ALG] Failed to load state of model=[" + model + "]", e);
                 return false;
             }
             finally

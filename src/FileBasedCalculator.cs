@@ -229,6 +229,7 @@ namespace CALRAZO
                 {
                     Logger.Error("[PROD] Failed to load " + path);
                     DialogHelper.ShowAlarmBox("Failed to load " + path);
+                    return false;
                 }
                 else
                 {
@@ -727,6 +728,8 @@ namespace CALRAZO
             VCHInited = false;
 
             var cchannel = Channels?.FirstOrDefault(x => x.ChannelID == channel);
+            // A channel that the model does not list cannot be loaded.
+            if (cchannel == null) return false;
 
             //如果存在统计配置，那么保留和该通道一样的部分
             if (Statisticses != null)
@@ -929,8 +932,8 @@ namespace CALRAZO
                 var s11 = new MWStringArray(new int[] { 1 });
                 s11[new int[] { 1, 1 }] = channel;
                 var resulted = CalcObject.CallMethod("DonatelloWake", new Type[] { typeof(int), typeof(MWArray), typeof(MWArray) }, 1, s11, Ts);
-                // Success requires the first output to be a scalar logical.
-                if (resulted is MWArray[] && ((MWLogicalArray)((MWArray[])resulted)[0][new[] { 1, 1 }]).IsScalar)
+                // Success requires the first output to be a true logical.
+                if (resulted is MWArray[] && (bool)(MWLogicalArray)((MWArray[])resulted)[0][new[] { 1, 1 }])
                 {
                     IsLoaded = true;
                     return true;

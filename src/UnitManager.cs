@@ -46,7 +46,15 @@ namespace CALRAZO
 
         public bool UpdateConfig(UnitConfig index)
         {
-            return _LoadConfig(index);
+            // The remote access that the path lookup begins is ended whichever way the load ends.
+            try
+            {
+                return _LoadConfig(index);
+            }
+            finally
+            {
+                _DisPoseAccessIfneeded();
+            }
         }
 
 
@@ -144,7 +152,7 @@ namespace CALRAZO
         /// </summary>
         private bool _LoadConfig(UnitConfig index)
         {
-            // In remote mode this path call begins remote access, which this method never ends.
+            // In remote mode this path call begins remote access, which UpdateConfig ends.
             string path = _GetIndexPath(index);
             Logger.Info($"Will Load unit config from [{path}]");
             string md5 = FileExtensions.GetFileMD5(path);

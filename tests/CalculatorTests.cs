@@ -84,6 +84,14 @@ namespace CALRAZO.Tests
             Assert.Single(calculator.Limits);
             Assert.Empty(calculator.Markers);
             Assert.Equal(2000e6, Assert.Single(calculator.CurrentChannelStatisticses).StopX);
+
+            Assert.False(calculator.LoadChannel("CH9"));
+            var folder = (Calculator)Activator.CreateInstance(typeof(Calculator).Assembly.GetType("CALRAZO.Calc.FileCalculator"), true);
+            typeof(Calculator).GetProperty(nameof(Calculator.ConnectString)).SetValue(folder, _Units);
+            Assert.True(folder.LoadModel("V1"));
+            Assert.True(folder.LoadChannel("CH9"));
+            Assert.Single(folder.Limits);
+            Assert.Empty(folder.Markers);
         }
 
         [Fact]
@@ -128,6 +136,10 @@ namespace CALRAZO.Tests
             Assert.Equal(11, calculator.Standard.GetTrace(SParameterEnum.S21).Points);
             Assert.True(calculator.IsLoaded);
             Assert.False(calculator.LoadChannel("CH2"));
+
+            var partial = Measured(Filter(1500));
+            partial.Traces.RemoveAll(x => x.Param == SParameterEnum.S22);
+            Assert.False(calculator.LoadChannel("CH1", partial));
         }
 
         [Fact]

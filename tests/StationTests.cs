@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using ChahoFW.Xml;
@@ -106,6 +107,8 @@ namespace CALRAZO.Tests
             {
                 IoC.UnitManager.UpdateIndex();
                 Assert.Equal(new[] { "D" }, IoC.UnitManager.Indexes.Select(x => x.Name));
+                Assert.True(IoC.UnitManager.UpdateConfig(IoC.UnitManager.Indexes[0]));
+                Assert.Null(typeof(IoC).GetField("m_FolderAccessor", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
             }
             finally
             {

@@ -46,7 +46,7 @@ namespace CALRAZO.Calc
             // all come from the model's state.
             if (string.IsNullOrWhiteSpace(Model)) return false;
             // This is null when the channel is not listed or Channels was never loaded. The marker
-            // and limit filters below then dereference it, whenever the source lists are non-null.
+            // and limit filters below then keep only the shared entries.
             var cchannel = Channels?.FirstOrDefault(x => x.ChannelID == channel);
 
             // Statistics merge rule: a row with an empty Channel applies to every channel, and a
@@ -84,9 +84,9 @@ namespace CALRAZO.Calc
 
             // Markers and limits with an empty Channel are shared, so they are kept for every
             // channel alongside the channel's own entries.
-            Markers = _Markers?.Where(x => x.Channel == cchannel.ChannelID || string.IsNullOrEmpty(x.Channel)).ToArray();
+            Markers = _Markers?.Where(x => x.Channel == cchannel?.ChannelID || string.IsNullOrEmpty(x.Channel)).ToArray();
 
-            Limits = _Limits?.Where(x => x.Channel == cchannel.ChannelID || string.IsNullOrEmpty(x.Channel)).ToArray();
+            Limits = _Limits?.Where(x => x.Channel == cchannel?.ChannelID || string.IsNullOrEmpty(x.Channel)).ToArray();
 
             CurrentChannel = cchannel;
 
@@ -313,6 +313,7 @@ namespace CALRAZO.Calc
             }
             catch( Exception ex)
             {
+                Logger.Error("[ALG] Failed to load state of model=[" + model + "]", ex);
                 return false;
             }
             finally
