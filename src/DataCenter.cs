@@ -568,7 +568,7 @@ namespace CALRAZO
                         }
                     }
                 }
-                else if (this.Client.Client.Poll(0, SelectMode.SelectRead))
+                else if (this.Client.Client.Poll(0, SelectMode.SelectRead) && this.Client.Available == 0)
                 {
                     return false; // 对方已关闭连接
                 }
