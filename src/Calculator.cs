@@ -45,7 +45,7 @@ namespace CALRAZO
             get { return GetPropertyValue<UnitMode>(); }
             // ModeChanged fires only when the stored value differs, so loading two models of the
             // same mode raises it once.
-            protected internal set { if (SetPropertyValue(value)) ModeChangedEvent(); }
+            protected internal set { if (SetPropertyValue(value)) FireModeChangedEvent(); }
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace CALRAZO
             var loaded = _LoadModel(model) & _LoadState(model);
             // Raises ModelChanged, not ModeChanged; ModeChanged fires from the CurrentMode setter
             // only when the value actually changes.
-            FireModeChangedEvent();
+            FireModelChangedEvent();
             return loaded;
         }
 
@@ -371,11 +371,11 @@ namespace CALRAZO
         protected LimitLineConfig[] _Limits { get; set; }
         protected MarkerConfig[] _Markers { get; set; }
 
-        internal virtual void CheckEbable()
+        internal virtual void CheckEnable()
         {
         }
 
-        protected internal void FireModeChangedEvent()
+        protected internal void FireModelChangedEvent()
         {
             // Exceptions from handlers are logged and swallowed so a failing subscriber cannot
             // break loading; a throwing handler also stops the handlers after it from being
@@ -402,7 +402,7 @@ namespace CALRAZO
             }
         }
 
-        protected internal void ModeChangedEvent()
+        protected internal void FireModeChangedEvent()
         {
             try
             {
@@ -446,7 +446,7 @@ namespace CALRAZO
                 var fi = new FileInfo(Path.Combine(ConnectString, model, model + "state.xlsx"));
                 if (fi.Exists)
                 {
-                    CheckEbable();
+                    CheckEnable();
                     // The mode is set before the sheets are read, so it stays Calrazo even when
                     // reading fails later and this method returns false.
                     CurrentMode = UnitMode.Calrazo;
@@ -502,7 +502,7 @@ namespace CALRAZO
                 if (fi.Exists)
                 {
                     // Every mode that reads a Statistics sheet creates the statistics engines.
-                    CheckEbable();
+                    CheckEnable();
                     CurrentMode = UnitMode.VCH;
 
                     using (var package = new ExcelPackage(fi))
@@ -535,7 +535,7 @@ namespace CALRAZO
                 fi = new FileInfo(Path.Combine(ConnectString, model, model + ".xlsx"));
                 if (fi.Exists)
                 {
-                    CheckEbable();
+                    CheckEnable();
                     CurrentMode = UnitMode.Normal;
 
                     using (var package = new ExcelPackage(fi))

@@ -26,13 +26,13 @@ namespace CALRAZO
         /// </summary>
         protected static Dictionary<string, Dictionary<string, TraceCollection>> UK = new Dictionary<string, Dictionary<string, TraceCollection>>();
        
-        MWArray _Last_Axixs;
+        MWArray _Last_Axis;
         MWArray _Last_Seg_Num;
         MWArray _Last_Seg_Points;
         MWArray _Last_Seg_Start;
         MWArray _Last_Seg_Step;
         MWArray _Last_Seg_Stop;
-        MWArray _Last_Seg_DeciFector;
+        MWArray _Last_Seg_DeciFactor;
         MWArray _Last_VCH_InterpFactorCom;
         MWArray _Last_F;
         MWArray _Last_VCHSmoothArgs;
@@ -42,7 +42,7 @@ namespace CALRAZO
         MWArray _Last_InterpSpec;
         double[] _LastaxisX;
         TraceCollection UkTrace;
-        bool mistake;
+        bool calErrorLogged;
 
         private bool VCHLoaded
         {
@@ -144,16 +144,16 @@ namespace CALRAZO
 
             try
             {
-                foreach (var staticsitem in CurrentChannelStatisticses)
+                foreach (var statisticsItem in CurrentChannelStatisticses)
                 {
                     // The output traces are indexed in parallel with tracecollection.Traces, so
                     // both must have the same order and count.
                     for (var i = 0; i < tracecollection.Traces.Count; i++)
                     {
                         var tm = tracecollection.Traces[i];
-                        if (tm.Param == staticsitem.Param)
+                        if (tm.Param == statisticsItem.Param)
                         {
-                            var x = VCHCalculator.CalCompute(2, new MWNumericArray(tm.Real, tm.Imag), new MWNumericArray(staticsitem.StartX), new MWNumericArray(staticsitem.StopX));
+                            var x = VCHCalculator.CalCompute(2, new MWNumericArray(tm.Real, tm.Imag), new MWNumericArray(statisticsItem.StartX), new MWNumericArray(statisticsItem.StopX));
                             var trace = traces[i];
                             trace.Statistics = true;
                             var args = x.ToArray();
@@ -265,7 +265,7 @@ namespace CALRAZO
         }
         #endregion
         #region Internal/private Methods
-        internal override void CheckEbable()
+        internal override void CheckEnable()
         {
             if (VCH == null)
             {
@@ -289,7 +289,7 @@ namespace CALRAZO
                 Logger.Error("[Reflector] excpt= " + e.Message);
             }
             // Resets the once-only error log flag used by the interpolation path.
-            mistake = false;
+            calErrorLogged = false;
             return o;
         }
 
@@ -305,7 +305,7 @@ namespace CALRAZO
 
         private void _Term()
         {
-            _DestoryModel();
+            _DestroyModel();
         }
         private MWArray Trace2Array(Trace trace)
         {
@@ -527,7 +527,7 @@ namespace CALRAZO
             // build runs again.
             if (!VCHInited)
             {
-                var result = VCH.VCHBuild(_Last_Seg_Num, _Last_Seg_Points, _Last_Seg_Start, _Last_Seg_Step, _Last_Seg_Stop, _Last_Seg_DeciFector, _Last_VCHCfg,
+                var result = VCH.VCHBuild(_Last_Seg_Num, _Last_Seg_Points, _Last_Seg_Start, _Last_Seg_Step, _Last_Seg_Stop, _Last_Seg_DeciFactor, _Last_VCHCfg,
                     _Last_VCHSmoothArgs, _Last_VCHNoiseArgs, _Last_VCHOtherArgs);
                 if ((result as MWNumericArray).ToScalarInteger() == 1)
                 {
@@ -558,12 +558,12 @@ namespace CALRAZO
                     S[j, ri] = x.Imaginary;
                 }
             }
-            var Cfg = new MWNumericArray(S);
+            var sdata = new MWNumericArray(S);
             // With no arguments given, two zeros are passed as the interpolation arguments.
-            var Xi = new MWNumericArray(args == null ? new double[2] : args);
+            var interpArgs = new MWNumericArray(args == null ? new double[2] : args);
             try
             {
-                var result = VCH.VCHInterpolate(5, Cfg, Xi);
+                var result = VCH.VCHInterpolate(5, sdata, interpArgs);
                 // The fifth output is the status flag; any value other than 1 means the
                 // interpolation failed.
                 if ((result[4] as MWNumericArray).ToScalarInteger() != 1)
@@ -596,9 +596,9 @@ namespace CALRAZO
             {
                 // Only the first failure is logged, so a failing trace stream does not flood the
                 // log. The flag is cleared again only when a calculation module is instantiated.
-                if (mistake == false)
+                if (calErrorLogged == false)
                 {
-                    mistake = true;
+                    calErrorLogged = true;
                     Logger.Error("Cal Mistake", e);
                 }
             }
@@ -654,7 +654,7 @@ namespace CALRAZO
         {
             if (CalcObject != null)
             {
-                _DestoryModel();
+                _DestroyModel();
             }
 
             // Clearing these flags forces the interpolator and the statistics engine to rebuild
@@ -693,7 +693,7 @@ namespace CALRAZO
             return true;
         }
 
-        private void _DestoryModel()
+        private void _DestroyModel()
         {
             try
             {
@@ -787,7 +787,7 @@ namespace CALRAZO
                 _Last_Seg_Start = new MWNumericArray(channels.Select(x => x.Start).ToArray());
                 _Last_Seg_Stop = new MWNumericArray(channels.Select(x => x.Stop).ToArray());
                 _Last_Seg_Step = new MWNumericArray(channels.Select(x => x.Step).ToArray());
-                _Last_Seg_DeciFector = new MWNumericArray(channels.Select(x => x.Decifactor).ToArray());
+                _Last_Seg_DeciFactor = new MWNumericArray(channels.Select(x => x.Decifactor).ToArray());
                 // This is the ratio of the largest to the smallest decimation factor; for example,
                 // factors 2 and 8 give 4.
                 _Last_VCH_InterpFactorCom = new MWNumericArray(channels.Max(x => x.Decifactor) / channels.Min(x => x.Decifactor));
@@ -849,13 +849,13 @@ namespace CALRAZO
                 if (!(UK.ContainsKey(Model) && UK[Model].ContainsKey(channel)))
                 {
                     var calibrate = true;
-                    var sudoku = System.IO.Path.Combine(ConnectString, Model, Model + "-" + channel + "-uk.s2p");
-                    if (!File.Exists(sudoku))
+                    var ukPath = System.IO.Path.Combine(ConnectString, Model, Model + "-" + channel + "-uk.s2p");
+                    if (!File.Exists(ukPath))
                     {
                         // Falls back to a model-wide calibration file when there is no per-channel
                         // one.
-                        sudoku = System.IO.Path.Combine(ConnectString, Model, Model + "-uk.s2p");
-                        if (!File.Exists(sudoku))
+                        ukPath = System.IO.Path.Combine(ConnectString, Model, Model + "-uk.s2p");
+                        if (!File.Exists(ukPath))
                         {
                             calibrate = false;
                         }
@@ -863,7 +863,7 @@ namespace CALRAZO
                     if (calibrate)
                     {
                         TraceCollection collection;
-                        if (!TraceCollection.LoadFromTouchStone(sudoku, out collection))
+                        if (!TraceCollection.LoadFromTouchStone(ukPath, out collection))
                         {
                             // A load failure only raises an alarm; the channel still ends up
                             // reported as loaded, keeping the previous UkTrace.
@@ -929,9 +929,9 @@ namespace CALRAZO
                 // the module is woken for a channel.
                 var Ts = _ComposeSData(standard, standard);
                 // The channel name is sent as a 1x1 MATLAB string array.
-                var s11 = new MWStringArray(new int[] { 1 });
-                s11[new int[] { 1, 1 }] = channel;
-                var resulted = CalcObject.CallMethod("DonatelloWake", new Type[] { typeof(int), typeof(MWArray), typeof(MWArray) }, 1, s11, Ts);
+                var channelName = new MWStringArray(new int[] { 1 });
+                channelName[new int[] { 1, 1 }] = channel;
+                var resulted = CalcObject.CallMethod("DonatelloWake", new Type[] { typeof(int), typeof(MWArray), typeof(MWArray) }, 1, channelName, Ts);
                 // Success requires the first output to be a true logical.
                 if (resulted is MWArray[] && (bool)(MWLogicalArray)((MWArray[])resulted)[0][new[] { 1, 1 }])
                 {
@@ -965,24 +965,24 @@ namespace CALRAZO
 
                 foreach (var dir in directories)
                 {
-                    var newdi = new FileInfo(System.IO.Path.Combine(dir.FullName, dir.Name + ".dll"));
-                    var newis = new FileInfo(System.IO.Path.Combine(dir.FullName, dir.Name + "state.xlsx"));
+                    var dllFile = new FileInfo(System.IO.Path.Combine(dir.FullName, dir.Name + ".dll"));
+                    var xlsxFile = new FileInfo(System.IO.Path.Combine(dir.FullName, dir.Name + "state.xlsx"));
                     // A folder holding both the DLL and a state.xlsx file is an Calrazo model.
                     // Otherwise vch.xlsx marks a VCH model and a plain .xlsx file marks a Normal
                     // model; a folder holding both is VCH, as _LoadState reads it.
-                    if (newdi.Exists && newis.Exists)
+                    if (dllFile.Exists && xlsxFile.Exists)
                     {
                         _Modes.Add(dir.Name, UnitMode.Calrazo);
                     }
                     else
                     {
-                        newis = new FileInfo(System.IO.Path.Combine(dir.FullName, dir.Name + "vch.xlsx"));
-                        if (newis.Exists)
+                        xlsxFile = new FileInfo(System.IO.Path.Combine(dir.FullName, dir.Name + "vch.xlsx"));
+                        if (xlsxFile.Exists)
                         {
                             _Modes.Add(dir.Name, UnitMode.VCH);
                         }
-                        newis = new FileInfo(System.IO.Path.Combine(dir.FullName, dir.Name + ".xlsx"));
-                        if (newis.Exists && !_Modes.ContainsKey(dir.Name))
+                        xlsxFile = new FileInfo(System.IO.Path.Combine(dir.FullName, dir.Name + ".xlsx"));
+                        if (xlsxFile.Exists && !_Modes.ContainsKey(dir.Name))
                         {
                             _Modes.Add(dir.Name, UnitMode.Normal);
                         }

@@ -21,7 +21,7 @@ namespace CALRAZO
         protected BackgroundWorker WorkerCal { get; set; }
         public Dispatcher DispatcherCal { get { return WorkerCal?.Dispatcher; } }
 
-        private double ToltalTime;
+        private double TotalTime;
         private DateTime LastTriggerTime;
         private DateTime LastCalTime;
         private List<double> TriggerTimes = new List<double>();
@@ -390,7 +390,7 @@ namespace CALRAZO
             {
                 double removeTime = TriggerTimes.First();
                 TriggerTimes.RemoveAt(0);
-                ToltalTime -= removeTime;
+                TotalTime -= removeTime;
             }
             
             // Gaps of 100 seconds or more, including the first call when LastTriggerTime is still
@@ -399,12 +399,12 @@ namespace CALRAZO
             if (timespan < 1e5)
             {
                 TriggerTimes.Add(timespan);
-                ToltalTime += timespan;
+                TotalTime += timespan;
             }
             // The rate is calls per second averaged over the last 100 intervals: 100 intervals
             // summing to 25000 ms give 1000 * 100 / 25000 = 4. On the first calls the list may be
             // empty and the total zero, so the division yields NaN rather than throwing.
-            IoC.DataCenter.SetFpsAsync((1000 * TriggerTimes.Count) / ToltalTime, SchedulerType.Vna);
+            IoC.DataCenter.SetFpsAsync((1000 * TriggerTimes.Count) / TotalTime, SchedulerType.Vna);
             LastTriggerTime = compTime;
             // The calculation loop runs only while AutoRefresh is on, so in Single mode one trigger
             // calculates once itself.
@@ -424,12 +424,12 @@ namespace CALRAZO
                 
             // A copy is passed because the read loop on the other worker may update the analyzer
             // traces during this calculation.
-            if(!IoC.Calculator.Cal(new TraceCollection(IoC.VNA.TraceCollection), out Dictionary<string, double> T_Results))
+            if(!IoC.Calculator.Cal(new TraceCollection(IoC.VNA.TraceCollection), out Dictionary<string, double> results))
             {
                 return false;
             }
 
-            foreach (var pair in T_Results)
+            foreach (var pair in results)
             {
                 // Each result overwrites any earlier value under the same key, so the data center
                 // only holds the latest cycle.
@@ -493,7 +493,7 @@ namespace CALRAZO
             if (vconf == null) return false;
             if(vconf != IoC.Calculator.CurrentChannel) return false;
 
-            var dw = new CAT.VNA.CatVnaChannel()
+            var vnaChannel = new CAT.VNA.CatVnaChannel()
             {
                 ChannelID = vconf.VNAChannelID,
                 IFBW = vconf.IFBW,
@@ -502,7 +502,7 @@ namespace CALRAZO
                 Points = vconf.Points,
                 Power = vconf.Power,
             };
-            dw.Measurements = new List<CAT.VNA.CatVnaMeasurement>()
+            vnaChannel.Measurements = new List<CAT.VNA.CatVnaMeasurement>()
             {
                 new CAT.VNA.CatVnaMeasurement()
                 {
@@ -545,11 +545,11 @@ namespace CALRAZO
             // start, stop and points only describe it. Otherwise a linear sweep is used.
             if (IoC.Calculator.CurrentChannelSegs != null && IoC.Calculator.CurrentChannelSegs.Any())
             {
-                dw.SweepType = CAT.VNA.CatVnaSweepType.Segment;
-                dw.Segments = new List<CAT.VNA.CatVnaSegment>();
+                vnaChannel.SweepType = CAT.VNA.CatVnaSweepType.Segment;
+                vnaChannel.Segments = new List<CAT.VNA.CatVnaSegment>();
                 foreach(var x in IoC.Calculator.CurrentChannelSegs)
                 {
-                    dw.Segments.Add(new CAT.VNA.CatVnaSegment()
+                    vnaChannel.Segments.Add(new CAT.VNA.CatVnaSegment()
                     {
                         IFBW = x.IFBW,
                         Points = x.Points,
@@ -560,10 +560,10 @@ namespace CALRAZO
                 }
             }
             else
-                dw.SweepType = CAT.VNA.CatVnaSweepType.Linear;
+                vnaChannel.SweepType = CAT.VNA.CatVnaSweepType.Linear;
 
             SetVnaInProcess = true;
-            if (IoC.VNA.SetVnaState(vconf.VNAChannelID, dw))
+            if (IoC.VNA.SetVnaState(vconf.VNAChannelID, vnaChannel))
             {
                 SetVnaInProcess = false;
                 return true;

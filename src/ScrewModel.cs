@@ -168,7 +168,7 @@ namespace CALRAZO
                 // position.
                 if (SetPropertyValue(value))
                 {
-                    _IsDirtry = true;
+                    _IsDirty = true;
                     ValueChanged();
                 }
             }
@@ -269,14 +269,14 @@ namespace CALRAZO
             this.BestValue = this.MinT / 2 + this.MaxT / 2;
             // Position is not recomputed before the first Value, to avoid showing a result for the
             // default 0.
-            if (_IsDirtry)
+            if (_IsDirty)
             {
                 ValueChanged();
             }
         }
 
         #endregion
-        private bool _IsDirtry = false;
+        private bool _IsDirty = false;
 
     }
 

@@ -8,7 +8,7 @@ using System.Linq;
 namespace CALRAZO
 {
     /// <summary>
-    /// One analyzer sweep segment read from a spreadsheet row. Start and Stop are stored in Hz.
+    /// One channel of a unit, read from a row of the Channels sheet. Start and Stop are stored in Hz.
     /// </summary>
     public class UnitChannelConfig : ICloneable
     {
@@ -55,11 +55,11 @@ namespace CALRAZO
                 // if their header text starts with the expected word, in any case. A blank or
                 // absent header cell leaves that column unread.
                 bool vnaPower = sheet.GetValue<string>(rowStart, colStart + 5)?.ToUpper().StartsWith("POWER") == true;
-                bool vnaIR = sheet.GetValue<string>(rowStart, colStart + 6)?.ToUpper().StartsWith("IFBW") == true;
+                bool vnaIfbw = sheet.GetValue<string>(rowStart, colStart + 6)?.ToUpper().StartsWith("IFBW") == true;
                 bool vnaRe = sheet.GetValue<string>(rowStart, colStart + 7)?.ToUpper().StartsWith("RECAL") == true;
                 for (int i = rowStart + 1; i <= rowEnd; i++)
                 {
-                    List<int> calaList = new List<int>();
+                    List<int> calPorts = new List<int>();
                     int vna = sheet.GetValue<int>(i, colStart);
                     string id = sheet.GetValue<string>(i, colStart + 1);
                     double start = sheet.GetValue<double>(i, colStart + 2);
@@ -70,16 +70,16 @@ namespace CALRAZO
                     {
                         // Defaults when a column is absent: power 10 and IFBW 30000. The sheet
                         // gives IFBW in thousands, so 30 becomes 30000.
-                        double pw = 10;
-                        double ir = 30000;
-                        ReCalType ReCal = ReCalType.Normal;
+                        double power = 10;
+                        double ifbw = 30000;
+                        ReCalType reCal = ReCalType.Normal;
                         if (vnaPower)
                         {
-                            pw = sheet.GetValue<double>(i, colStart + 5);
+                            power = sheet.GetValue<double>(i, colStart + 5);
                         }
-                        if (vnaIR)
+                        if (vnaIfbw)
                         {
-                            ir = sheet.GetValue<double>(i, colStart + 6) * 1000;
+                            ifbw = sheet.GetValue<double>(i, colStart + 6) * 1000;
                         }
 
                         if (vnaRe)
@@ -88,54 +88,54 @@ namespace CALRAZO
                             // Any other ReCal text, including blank, keeps Normal.
                             if (re == "ANY" || re == "ANYRECAL")
                             {
-                                ReCal = ReCalType.AnyReCal;
+                                reCal = ReCalType.AnyReCal;
                             }
                         }
 
 
-                        // Columns colStart+9 to +12 flag ports 1 to 4 with "CAL". Each segment's
+                        // Columns colStart+9 to +12 flag ports 1 to 4 with "CAL". Each channel's
                         // CalMode covers the ports flagged on its own row.
-                        for (int putin = 0; putin < 4; putin++)
+                        for (int portIndex = 0; portIndex < 4; portIndex++)
                         {
-                            int colIndex = putin + colStart + 9;
+                            int colIndex = portIndex + colStart + 9;
                             if (colIndex > colEnd)
                             {
                                 break;
                             }
-                            var caji = sheet.GetValue<string>(i, colIndex);
-                            if (!string.IsNullOrEmpty(caji) && caji.ToUpper() == "CAL")
+                            var flag = sheet.GetValue<string>(i, colIndex);
+                            if (!string.IsNullOrEmpty(flag) && flag.ToUpper() == "CAL")
                             {
-                                if (!calaList.Contains(putin + 1))
+                                if (!calPorts.Contains(portIndex + 1))
                                 {
-                                    calaList.Add(putin + 1);
+                                    calPorts.Add(portIndex + 1);
                                 }
                             }
                         }
 
 
-                        var segment = new UnitChannelConfig();
-                        segment.VNAChannelID = vna;
-                        segment.ChannelID = id;
+                        var channel = new UnitChannelConfig();
+                        channel.VNAChannelID = vna;
+                        channel.ChannelID = id;
                         // The sheet gives frequencies in MHz: 1.5 becomes 1.5e6 Hz.
-                        segment.Start = start * 1e6;
-                        segment.Stop = stop * 1e6;
-                        segment.Points = point;
-                        segment.Power = pw;
-                        segment.IFBW = ir;
-                        segment.ReCalType = ReCal;
-                        if (calaList.Any())
+                        channel.Start = start * 1e6;
+                        channel.Stop = stop * 1e6;
+                        channel.Points = point;
+                        channel.Power = power;
+                        channel.IFBW = ifbw;
+                        channel.ReCalType = reCal;
+                        if (calPorts.Any())
                         {
                             DateCalMode cal;
                             // The sorted port numbers form the enum name, for example ports 3 and
                             // 1 give "T13". A combination with no matching DateCalMode member
                             // leaves CalMode at its default.
-                            if (Enum.TryParse("T" + string.Join("", calaList.OrderBy(x => x)), out cal))
+                            if (Enum.TryParse("T" + string.Join("", calPorts.OrderBy(x => x)), out cal))
                             {
-                                segment.CalMode = cal;
+                                channel.CalMode = cal;
                             }
                         }
 
-                        configList.Add(segment);
+                        configList.Add(channel);
 
                     }
                 }

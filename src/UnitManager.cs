@@ -53,7 +53,7 @@ namespace CALRAZO
             }
             finally
             {
-                _DisPoseAccessIfneeded();
+                _DisposeAccessIfNeeded();
             }
         }
 
@@ -83,7 +83,7 @@ namespace CALRAZO
             }
         }
 
-        private void _DisPoseAccessIfneeded()
+        private void _DisposeAccessIfNeeded()
         {
             IoC.EndAccessRemoteFolder();
         }
@@ -93,7 +93,7 @@ namespace CALRAZO
             var path = _GetIndexPath();
             // The root path is a folder: it is indexed whenever it exists.
             if (Directory.Exists(path)) { _LoadIndex(path); }
-            _DisPoseAccessIfneeded();
+            _DisposeAccessIfNeeded();
         }
 
         private void _LoadIndex(string path)
@@ -101,19 +101,19 @@ namespace CALRAZO
             Logger.Info($"Will load Unit Index File from [{path}]");
             try
             {
-                List<string> indexListB = new List<string>();
+                List<string> unitNames = new List<string>();
                 DirectoryInfo d = new DirectoryInfo(path);
                 foreach (var info in d.GetDirectories())
                 {
                     // Only folders holding a workbook named after the folder count as units.
                     if (File.Exists(Path.Combine(info.FullName, info.Name + ".xlsx")))
                     {
-                        indexListB.Add(info.Name);
+                        unitNames.Add(info.Name);
                     }
                 }
                 var newList = new List<UnitConfig>();
-                bool chaged = false;
-                foreach (var item in indexListB)
+                bool changed = false;
+                foreach (var item in unitNames)
                 {
                     var exist = _IndexList.FirstOrDefault(x => x.Name == item);
                     if (exist != null)
@@ -122,13 +122,13 @@ namespace CALRAZO
                     }
                     else
                     {
-                        chaged = true;
+                        changed = true;
                         newList.Add(new UnitConfig { Name = item });
                     }
                 }
 
                 // Indexes is replaced only on change, so bound views are not reset needlessly.
-                if (chaged || newList.Count != _IndexList.Count)
+                if (changed || newList.Count != _IndexList.Count)
                 {
                     _IndexList = newList;
                     Indexes = _IndexList.ToArray();
@@ -216,7 +216,7 @@ namespace CALRAZO
             }
             try
             {
-                List<UnitScrewConfig> SCREWList = new List<UnitScrewConfig>();
+                List<UnitScrewConfig> screwList = new List<UnitScrewConfig>();
                 int rowStart = sheet.Dimension.Start.Row;
                 int rowEnd = sheet.Dimension.End.Row;
                 int colStart = sheet.Dimension.Start.Column;
@@ -235,9 +235,9 @@ namespace CALRAZO
                     screw.Max = sheet.GetValue<double>(i, col++);
                     screw.MinT = sheet.GetValue<double>(i, col++);
                     screw.MaxT = sheet.GetValue<double>(i, col);
-                    SCREWList.Add(screw);
+                    screwList.Add(screw);
                 }
-                config.Screws.AddRange(SCREWList);
+                config.Screws.AddRange(screwList);
                 Logger.Info($"Loaded config sheet in unit config file=[{package.File.FullName}]");
                 return true;
 

@@ -38,15 +38,15 @@ namespace CALRAZO
 
         /// <summary>
         /// Like the Screws loader in UnitManager, but also reads a recal column and derives
-        /// ScrewType. Any exception, including a null sheet, gives false with UnitScrews null.
+        /// ScrewType. Any exception, including a null sheet, gives false with unitScrews null.
         /// </summary>
-        public static bool LoadFromWorksheet(ExcelWorksheet sheet, out IEnumerable<UnitScrewConfig> UnitScrews)
+        public static bool LoadFromWorksheet(ExcelWorksheet sheet, out IEnumerable<UnitScrewConfig> unitScrews)
         {
-            UnitScrews = null;
+            unitScrews = null;
             try
             {
 
-                List<UnitScrewConfig> SCREWList = new List<UnitScrewConfig>();
+                List<UnitScrewConfig> screwList = new List<UnitScrewConfig>();
                 int rowStart = sheet.Dimension.Start.Row;
                 int rowEnd = sheet.Dimension.End.Row;
                 int colStart = sheet.Dimension.Start.Column;
@@ -65,8 +65,8 @@ namespace CALRAZO
                     screw.MinT = sheet.GetValue<double>(i, colStart + 8);
                     screw.MaxT = sheet.GetValue<double>(i, colStart + 9);
                     // Recal is on unless the cell says FALSE, NO or 0. A blank cell means true.
-                    var recas = sheet.GetValue<string>(i, colStart + 10)?.ToUpper();
-                    if (recas == "FALSE" || recas == "NO" || recas == "0")
+                    var recal = sheet.GetValue<string>(i, colStart + 10)?.ToUpper();
+                    if (recal == "FALSE" || recal == "NO" || recal == "0")
                     {
                         screw.DefaultRecal = false;
                     }
@@ -98,10 +98,10 @@ namespace CALRAZO
                     {
                         screw.ScrewType = ScrewType.UNKNOWN;
                     }
-                    SCREWList.Add(screw);
+                    screwList.Add(screw);
                 }
                 Logger.Info($"Loaded config sheet in unit config file");
-                UnitScrews = SCREWList;
+                unitScrews = screwList;
                 return true;
 
             }

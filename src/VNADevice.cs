@@ -252,7 +252,7 @@ namespace CALRAZO
         /// <summary>
         /// A null reply from ReadString makes Split throw, which closes the session.
         /// </summary>
-        protected string[] ReadStringBolck(params string[] commands)
+        protected string[] ReadStringBlock(params string[] commands)
         {
             if (!IsConnected) return null;
             var result = ReadString(commands);
@@ -440,13 +440,13 @@ namespace CALRAZO
             try
             {
                 ResourceManager rmgr = new ResourceManager(); 
-                object oo=rmgr.Open(ConnectString);
-                Session =oo as IMessageBasedSession;
+                object resource=rmgr.Open(ConnectString);
+                Session =resource as IMessageBasedSession;
                 if (DoLogger)
                     ChahoFW.Logger.Debug("Connect");
                 if (Session==null)
                 {
-                    (oo as IDisposable)?.Dispose();
+                    (resource as IDisposable)?.Dispose();
                     if (DoLogger)
                         ChahoFW.Logger.Error("Connect Failed");
                     IsConnected = false;

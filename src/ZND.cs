@@ -137,11 +137,11 @@ namespace CALRAZO
             // defaults.
             for (int i = 0; i < traceItems.Length; i += 2)
             {
-                var aTrName = traceItems[i];
-                var aTrType = traceItems[i + 1];
-                if (aTrType == tr.Name)
+                var itemNumber = traceItems[i];
+                var itemName = traceItems[i + 1];
+                if (itemName == tr.Name)
                 {
-                    tr.TraceID = int.Parse(aTrName);
+                    tr.TraceID = int.Parse(itemNumber);
                     traceNameOk=true;
                     break;
                 }

@@ -138,12 +138,12 @@ namespace CALRAZO.Calc
 
                 foreach (var item in dirs)
                 {
-                    var fi1 = new FileInfo(Path.Combine(item.FullName, item.Name + ".dll"));
-                    var fi2 = new FileInfo(Path.Combine(item.FullName, item.Name + "state.xlsx"));
+                    var dllFile = new FileInfo(Path.Combine(item.FullName, item.Name + ".dll"));
+                    var xlsxFile = new FileInfo(Path.Combine(item.FullName, item.Name + "state.xlsx"));
 
                     // Calrazo mode requires both "<name>.dll" and "<name>state.xlsx". This check comes
                     // before the VCH check, so a folder that qualifies for both is listed as Calrazo.
-                    if (fi1.Exists && fi2.Exists)
+                    if (dllFile.Exists && xlsxFile.Exists)
                     {
                         _Modes.Add(item.Name, UnitMode.Calrazo);
 
@@ -151,9 +151,9 @@ namespace CALRAZO.Calc
                     }
 
                     // Folders that match neither pattern are skipped silently.
-                    fi2 = new FileInfo(Path.Combine(item.FullName, item.Name + "vch.xlsx"));
+                    xlsxFile = new FileInfo(Path.Combine(item.FullName, item.Name + "vch.xlsx"));
 
-                    if (fi2.Exists)
+                    if (xlsxFile.Exists)
                     {
                         _Modes.Add(item.Name, UnitMode.VCH);
 
