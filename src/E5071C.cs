@@ -69,11 +69,10 @@ namespace CALRAZO
         public override bool UpdateData(int channelid)
         {
             TraceCollection tc = new TraceCollection();
-            int id = channelid;
             List<VnaTrace> traces = State?.Traces ?? new List<VnaTrace>();
             List<int> measures = traces.Select(x => x.MeasID).ToList();
             // The block read targets the channel asked for.
-            double[] data = ReadDoubleBlock($":CALCulate{id}:TRACe:DATA:MSData? \"{String.Join(",", measures)}\"");
+            double[] data = ReadDoubleBlock($":CALCulate{channelid}:TRACe:DATA:MSData? \"{String.Join(",", measures)}\"");
             // Each point is a real/imaginary pair, so 3 traces at 201 points must return 2 * 3 *
             // 201 = 1206 values; any other length is rejected.
             if (data == null || data.Length != 2 * measures.Count * AxisX.Length)

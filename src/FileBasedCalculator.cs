@@ -122,7 +122,7 @@ namespace CALRAZO
             }
             if (!VCHCalculatorInited)
             {
-                var F = new List<double> { (double)CurrentChannel.Start };
+                var F = new List<double> { CurrentChannel.Start };
                 // The frequency points are evenly spaced, and the last one is set to Stop exactly
                 // so rounding cannot drift past it. For example, Start 1000, Stop 2000 and Points
                 // 5 give 1000, 1250, 1500, 1750, 2000. Points must be at least 2.
@@ -131,7 +131,7 @@ namespace CALRAZO
                 {
                     F.Add(CurrentChannel.Start + Step * i);
                 }
-                F.Add((double)CurrentChannel.Stop);
+                F.Add(CurrentChannel.Stop);
                 // The statistics engine is initialised once per loaded channel with the channel
                 // frequency axis. If this fails, no statistics are produced.
                 if ((bool)(MWLogicalArray)VCHCalculator.CalInit(new MWNumericArray(F.ToArray())))
@@ -473,14 +473,12 @@ namespace CALRAZO
                 // The module returns two outputs: a metrics struct with Frq, Cp, Rej and Ct, and a
                 // struct with the corrected S-parameters.
                 var arrays = (MWArray[])CalcObject.CallMethod("DonatelloUnit", new Type[] { typeof(int), typeof(MWArray) }, 2, src);
-                var index = 0;
-                var ostructarray = (MWStructArray)arrays[index];
+                var ostructarray = (MWStructArray)arrays[0];
                 var frq = (MWNumericArray)ostructarray["Frq"];
                 var cp = (MWNumericArray)ostructarray["Cp"];
                 var rej = (MWNumericArray)ostructarray["Rej"];
                 var ct = (MWNumericArray)ostructarray["Ct"];
-                index = 1;
-                var os = (MWStructArray)arrays[index];
+                var os = (MWStructArray)arrays[1];
                 var s11 = (MWNumericArray)os["S11"];
                 var s12 = (MWNumericArray)os["S12"];
                 var s21 = (MWNumericArray)os["S21"];
@@ -576,7 +574,7 @@ namespace CALRAZO
                     // This maps S11..S22 to result outputs 0..3, which relies on those enum values
                     // being 1..4 in that order.
                     var indirection = (int)trace.Param - 1;
-                    var datasets = ((MWArray)(MWNumericArray)result[indirection]).ToArray() as double[,];
+                    var datasets = result[indirection].ToArray() as double[,];
                     // SetSData takes interleaved values as real, imag, real, imag and so on, so
                     // the array is twice the number of points.
                     var data = new double[datasets.Length * 2];
@@ -606,9 +604,6 @@ namespace CALRAZO
         }
         private bool _Cal(TraceCollection traces, out TraceCollection outtraces)
         {
-            outtraces = null;
-
-
             outtraces = TraceHelper.CalculteData(traces, UkTrace, CurrentChannel.CalMode);
 
             return true;
@@ -633,8 +628,7 @@ namespace CALRAZO
 
                 // Only the second output is used; it carries the re-derived standard traces
                 // TS11..TS22.
-                var index = 1;
-                var os = (MWStructArray)arrays[index];
+                var os = (MWStructArray)arrays[1];
                 var s11 = (MWNumericArray)os["TS11"];
                 var s12 = (MWNumericArray)os["TS12"];
                 var s21 = (MWNumericArray)os["TS21"];
@@ -661,7 +655,7 @@ namespace CALRAZO
             // for the new model.
             VCHInited = false;
             VCHCalculatorInited = false;
-            var calcobject = (object)null;
+            object calcobject = null;
             // The mode comes from the folder listing, which is refreshed for a model it lacks; a
             // folder that is no model gives false.
             if (!_Modes.ContainsKey(model)) _ListModels(out _);
@@ -804,7 +798,7 @@ namespace CALRAZO
                 _Last_InterpSpec = new MWNumericArray(new double[] { 0, 1, 1, 0 });
                 var Step = (cchannel.Stop - cchannel.Start) / (cchannel.Points - 1);
                 var Xi = new double[cchannel.Points];
-                var start = (double)cchannel.Start;
+                var start = cchannel.Start;
                 // The axis is built the same way as in CalStatistics, with the last point pinned
                 // to Stop.
                 for (var i = 0; i < cchannel.Points - 1; i++)
@@ -924,7 +918,6 @@ namespace CALRAZO
                 }
                 Standard = standard;
                 IoC.MeasureScheduler.SetStand(false);
-                var _chCh = new MWCharArray(channel);
                 // The standard is passed as both the reference traces and the measured traces when
                 // the module is woken for a channel.
                 var Ts = _ComposeSData(standard, standard);

@@ -87,8 +87,6 @@ namespace CALRAZO
                 tcp.ListenPort = 8888;
             }
 
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-
             // 业务处理层
             MeasureScheduler = new MeasureScheduler();
 

@@ -343,8 +343,7 @@ namespace CALRAZO
                 Thread.Sleep(1000);
                 return false;
             }
-            var result_vna = IoC.VNA.TraceCollection;
-            TraceCollection result_cal = result_vna;
+            TraceCollection result_cal = IoC.VNA.TraceCollection;
             // VCH mode passes the smoothing and noise switches as 1 or 0 flags; Normal mode passes
             // none. In any other mode the raw analyzer traces go to the chart unchanged.
             if (IoC.Calculator.CurrentMode == UnitMode.VCH)
@@ -752,16 +751,14 @@ namespace CALRAZO
         {
             var vconf = _GetUnitChannelConfig(channel);
             if (vconf == null) return false;
-            bool Ret = IoC.VNA.MecRTCalibrate(vconf.VNAChannelID, str);
-            return Ret;
+            return IoC.VNA.MecRTCalibrate(vconf.VNAChannelID, str);
         }
 
         private bool _MecCalibrate(string channel, string str)
         {
             var vconf = _GetUnitChannelConfig(channel);
             if (vconf == null) return false;
-            bool Ret = IoC.VNA.MecCalibrate(vconf.VNAChannelID, str);
-            return Ret;
+            return IoC.VNA.MecCalibrate(vconf.VNAChannelID, str);
         }
 
         private bool _ECalibrate(string channel, string arg)

@@ -29,7 +29,7 @@ namespace CALRAZO
         /// </summary>
         public object Clone()
         {
-            return MemberwiseClone() as UnitChannelConfig;
+            return MemberwiseClone();
         }
 
         /// <summary>

@@ -150,17 +150,17 @@ namespace CALRAZO
         /// <summary>
         /// Loads into the passed index, replacing what it held, and records the file's MD5 on it.
         /// </summary>
-        private bool _LoadConfig(UnitConfig index)
+        private bool _LoadConfig(UnitConfig config)
         {
             // In remote mode this path call begins remote access, which UpdateConfig ends.
-            string path = _GetIndexPath(index);
+            string path = _GetIndexPath(config);
             Logger.Info($"Will Load unit config from [{path}]");
             string md5 = FileExtensions.GetFileMD5(path);
             // Skips reloading when the file hash matches the last recorded one. An unset MD5
             // always forces a load.
-            if (!string.IsNullOrEmpty(index.MD5) && md5 == index.MD5)
+            if (!string.IsNullOrEmpty(config.MD5) && md5 == config.MD5)
             {
-                Logger.Info($"Unit [{index.Name}] config Unchanged");
+                Logger.Info($"Unit [{config.Name}] config Unchanged");
                 return true;
             }
             try
@@ -168,7 +168,6 @@ namespace CALRAZO
                 var fileInfo = new FileInfo(path);
                 using (ExcelPackage package = new ExcelPackage(fileInfo))
                 {
-                    UnitConfig config = index;
                     // The MD5 stands only for a complete load.
                     config.MD5 = null;
                     config.Screws.Clear();

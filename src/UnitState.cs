@@ -18,7 +18,7 @@ namespace CALRAZO
 
         public object Clone()
         {
-            return (UnitState)MemberwiseClone();
+            return MemberwiseClone();
         }
     }
 

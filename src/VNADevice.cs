@@ -258,8 +258,7 @@ namespace CALRAZO
             var result = ReadString(commands);
             try
             {
-                var blocks = result.Split(',');
-                return blocks.ToArray();
+                return result.Split(',');
             }
             catch (System.Exception)
             {
@@ -278,8 +277,7 @@ namespace CALRAZO
             var result = ReadString(commands);
             try
             {
-                var value = double.Parse(result, System.Globalization.CultureInfo.InvariantCulture);
-                return value;
+                return double.Parse(result, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (System.Exception)
             {
@@ -293,8 +291,7 @@ namespace CALRAZO
             var result = ReadString(commands);
             try
             {
-                var value = int.Parse(result);
-                return value;
+                return int.Parse(result);
             }
             catch (System.Exception)
             {
@@ -308,8 +305,7 @@ namespace CALRAZO
             var result = ReadString(commands);
             try
             {
-                var value = long.Parse(result);
-                return value;
+                return long.Parse(result);
             }
             catch (System.Exception)
             {
@@ -323,8 +319,7 @@ namespace CALRAZO
             var result = ReadString(commands);
             try
             {
-                var value = result.Split(',').Select(x => int.Parse(x)).ToArray();
-                return value;
+                return result.Split(',').Select(x => int.Parse(x)).ToArray();
             }
             catch (Exception)
             {

@@ -111,8 +111,7 @@ namespace CALRAZO
 
             // The trace is selected first because the FORMat? query below names no trace and reads
             // the selected one.
-            var selectTrace = SendCommand($":CALCulate{chID}:PARameter:SELect '{tr.Name}'");
-            if (!selectTrace) return null;
+            if (!SendCommand($":CALCulate{chID}:PARameter:SELect '{tr.Name}'")) return null;
 
             var traceParam = ReadString($":CALCulate{chID}:PARameter:MEASure? '{tr.Name}'");
             if (string.IsNullOrWhiteSpace(traceParam)) return null;
@@ -345,11 +344,9 @@ namespace CALRAZO
             if (string.IsNullOrWhiteSpace(measIDTrace)) return null;
             var measIDTraceItems = measIDTrace.Split(',');
             if (measIDTraceItems == null || measIDTraceItems.Length < 2) return null;
-            var measID = measIDTraceItems[0];
-            var traceName = (measIDTraceItems[1]);
+            var traceName = measIDTraceItems[1];
             SendCommandAndWaitUntilDone($":CALCulate{chID}:PARameter:SELect '{traceName}'");
-            var dd = ReadDoubleBlock($":CALCulate{chID}:DATA:STIMulus?");
-            return dd;
+            return ReadDoubleBlock($":CALCulate{chID}:DATA:STIMulus?");
         }
     }
 }
