@@ -727,10 +727,10 @@ namespace CALRAZO
             try
             {
                 int result = 0;
-                string[] arry = catalog.Split(new char[] { ':', '：' }, StringSplitOptions.RemoveEmptyEntries);
-                var ret = _IsInUnitDirectory(arry[1]) && IoC.MeasureScheduler.Dispatcher.Invoke(() =>
+                string[] parts = catalog.Split(new char[] { ':', '：' }, StringSplitOptions.RemoveEmptyEntries);
+                var ret = _IsInUnitDirectory(parts[1]) && IoC.MeasureScheduler.Dispatcher.Invoke(() =>
                 {
-                    return IoC.Calculator.LoadModel(arry[1]);
+                    return IoC.Calculator.LoadModel(parts[1]);
                 });
 
                 if (!ret)
@@ -781,10 +781,10 @@ namespace CALRAZO
             try
             {
                 int result = 0;
-                string[] arry = catalog.Split(new char[] { ':', '：' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] parts = catalog.Split(new char[] { ':', '：' }, StringSplitOptions.RemoveEmptyEntries);
                 var ret = IoC.MeasureScheduler.Dispatcher.Invoke(() =>
                 {
-                    return IoC.Calculator.LoadChannel(arry[1]);
+                    return IoC.Calculator.LoadChannel(parts[1]);
                 });
 
                 if (!ret)

@@ -153,10 +153,9 @@ namespace CALRAZO
                         var tm = tracecollection.Traces[i];
                         if (tm.Param == statisticsItem.Param)
                         {
-                            var x = VCHCalculator.CalCompute(2, new MWNumericArray(tm.Real, tm.Imag), new MWNumericArray(statisticsItem.StartX), new MWNumericArray(statisticsItem.StopX));
+                            var args = VCHCalculator.CalCompute(2, new MWNumericArray(tm.Real, tm.Imag), new MWNumericArray(statisticsItem.StartX), new MWNumericArray(statisticsItem.StopX));
                             var trace = traces[i];
                             trace.Statistics = true;
-                            var args = x.ToArray();
                             // The output row holds peak-to-peak, mean and deviation in that order.
                             // When the first output is not true, Statistics is still set but the
                             // values keep their previous contents.
@@ -542,7 +541,7 @@ namespace CALRAZO
             // 4-7 hold the matching imaginary parts. For example, if S21 at point j is 0.5-0.2i,
             // then S[j,2]=0.5 and S[j,6]=-0.2.
             var S = new double[numofpoints, 8];
-            for (var i = 0; i < 4; i++)
+            for (var i = 0; i < sparm.Length; i++)
             {
                 var param = sparm[i];
                 // All four S-parameters must be present, and each must hold at least Points

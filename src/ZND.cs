@@ -54,14 +54,14 @@ namespace CALRAZO
             {
                 var ans = ReadDoubleBlock($":CALCulate{channelid}:DATA:TRACe? '{trace.Name}',SDAT");
                 if (ans == null || !ans.Any()) return false;
-                var tt = new ChahoFW.Trace()
+                var tr = new ChahoFW.Trace()
                 {
                     MeasID = trace.TraceID,
                     Param=trace.Param,
                     Time=DateTime.Now
                 };
-                tt.SetSData(AxisX, ans);
-                tc.Traces.Add(tt);
+                tr.SetSData(AxisX, ans);
+                tc.Traces.Add(tr);
             }
             tc.Time = DateTime.Now;
             TraceCollection = tc;
