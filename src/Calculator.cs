@@ -181,12 +181,12 @@ namespace CALRAZO
         }
 
         /// <summary>
-        /// Standard traces with the name Stantor of Screw
+        /// Traces of the standard part
         /// </summary>
         public TraceCollection Standard { get; set; }
 
         /// <summary>
-        /// Calrazo traces with the name Stantor of Screw
+        /// Corrected traces the module gives for the last measurement
         /// </summary>
         [ChahoProperty]
         public TraceCollection FTraces
@@ -196,7 +196,7 @@ namespace CALRAZO
         }
 
         /// <summary>
-        /// Calrazo traces with the name Stantor of Screw
+        /// Standard traces the module re-derived in the last recalculation
         /// </summary>
         [ChahoProperty]
         public TraceCollection FStdTraces
